@@ -10,7 +10,7 @@ using Microsoft.Xrm.Sdk.Messages;
 using Microsoft.Xrm.Sdk.Workflow;
 using System.Text;
 using System.Runtime.Serialization.Json;
-using EltaDex.CustomWorkflowActivity.Configs.Helper;
+using EltaDex.CustomWorkflowActivity.Accs.Helper;
 
 namespace EltaDex.CustomWorkflowActivity.Configs
 {
@@ -552,7 +552,7 @@ namespace EltaDex.CustomWorkflowActivity.Configs
         /// </summary>
         private static T getWSResponse<T>(string serviceUrl)
         {
-            Helper.Configurations configApp = Helper.Configurations.GetEltaDexConfigurations(crmConn);
+            Accs.Helper.Configurations configApp = Accs.Helper.Configurations.GetEltaDexConfigurations(crmConn);
 
             string userPw = configApp.User;
             string userPass = configApp.Password;
