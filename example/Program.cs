@@ -28,7 +28,7 @@ namespace Example
             service.Create(Record("timezonedefinition", "timezonecode", 110, "standardname", "W. Europe Standard Time"));
             service.Create(Record("ocl_eltadex", "ocl_name", User, "ocl_password", Password, "ocl_url", billingUrl, "ocl_provider", Provider,
                 "ocl_language", Choice(host, "ocl_language", "ENG"), "ocl_defaultpaymentmethod", Choice(host, "ocl_paymentmethod", "Direct Debit"),
-                "ocl_creditcategory", Choice(host, "ocl_creditcategory", "NEWCUSTOMER"), "ocl_defaultbillingcycle", Choice(host, "ocl_billingcycle", "QUARTERLY"),
+                "ocl_creditcategory", Choice(host, "ocl_creditcategory", "NEWCUSTOMER"), "ocl_defaultbillingcycle", Choice(host, "ocl_billingcycle", "MONTHLY"),
                 "ocl_title", Choice(host, "ocl_title", "MR"), "ocl_defaultaccounttype", Choice(host, "ocl_accounttype", "Customer - Billing Account"),
                 "ocl_currency", Choice(host, "ocl_currencycode", "EUR"), "ocl_accountparentcode", "ROOT", "ocl_defaultparentaccountid", "DEFAULT_PARENT"));
             return host;
@@ -67,6 +67,44 @@ namespace Example
                 Console.WriteLine("== J9 PreCreate: a new quote of Contoso's opportunity");
                 Guid quote = host.Create(Record("quote", "name", "New quote", "opportunityid", new EntityReference("opportunity", opportunity), "customerid", new EntityReference("account", contoso)));
                 Console.WriteLine("quote name: " + service.Retrieve("quote", quote, new ColumnSet("name")).GetAttributeValue<string>("name"));
+
+                Console.WriteLine("== J1 TerminateAccount: Contoso leaves");
+                Guid other = service.Create(Record("account", "name", "Northwind"));
+                foreach (string name in new[] { "SUB-0001", "SUB-0002", "SUB-0003" })
+                    service.Create(Record("ocl_subscription", "ocl_name", name, "ocl_accountid", new EntityReference("account", contoso), "statecode", new OptionSetValue(0), "statuscode", new OptionSetValue(1)));
+                service.Create(Record("ocl_subscription", "ocl_name", "SUB-0100", "ocl_accountid", new EntityReference("account", other), "statecode", new OptionSetValue(0), "statuscode", new OptionSetValue(1)));
+                billing.Answer("inbound/" + Provider + "/terminateAccount", "{\"result\":\"OK\"}");
+                IDictionary<string, object> outputs = host.RunWorkflow(new EltaDex.CustomWorkflowActivity.Accs.TerminateAccount(), new EntityReference("account", contoso),
+                    new Dictionary<string, object> { { "Account", new EntityReference("account", contoso) }, { "TermReason", "Moved away" }, { "TermDate", new DateTime(2026, 12, 31) } });
+                Console.WriteLine("Proceed: " + (outputs.ContainsKey("Proceed") ? outputs["Proceed"] : "(unset)"));
+                Console.WriteLine("request: " + billing.Requests.Last().Path + " " + Compact(billing.Requests.Last().Body));
+                foreach (Entity subscription in service.RetrieveMultiple(new QueryExpression("ocl_subscription") { ColumnSet = new ColumnSet(true) }).Entities.OrderBy(s => s.GetAttributeValue<string>("ocl_name")))
+                    Console.WriteLine("  {0} of {1}: statecode {2}, statuscode {3}, reason '{4}', date {5:yyyy-MM-dd}", subscription["ocl_name"], subscription.GetAttributeValue<EntityReference>("ocl_accountid").Name,
+                        subscription.GetAttributeValue<OptionSetValue>("statecode").Value, subscription.GetAttributeValue<OptionSetValue>("statuscode").Value,
+                        subscription.GetAttributeValue<string>("ocl_terminationreason"), subscription.GetAttributeValue<DateTime?>("ocl_terminationdate"));
+
+                Console.WriteLine("== J2 EltadexSaveDefaults: the settings record's choices become account's form defaults");
+                var settings = new EntityReference("ocl_eltadex", SettingsId(host));
+                host.RunWorkflow(new EltaDex.CustomWorkflowActivity.Configs.EltadexSaveDefaults(), settings, new Dictionary<string, object>());
+                foreach (string field in new[] { "ocl_language", "ocl_paymentmethod", "ocl_creditcategory", "ocl_billingcycle" })
+                {
+                    var picklist = (PicklistAttributeMetadata)((RetrieveAttributeResponse)service.Execute(new RetrieveAttributeRequest { EntityLogicalName = "account", LogicalName = field })).AttributeMetadata;
+                    Console.WriteLine("  account.{0}: DefaultFormValue {1} ({2})", field, picklist.DefaultFormValue, picklist.OptionSet.Options.First(o => o.Value == picklist.DefaultFormValue).Label.UserLocalizedLabel.Label);
+                }
+                Console.WriteLine("publishes: " + host.Org.Publishes);
+
+                Console.WriteLine("== J3 EltadexSync: the global choice lists follow billing's code lists");
+                billing.Answer("api/rest/account/title/list", "{\"titles\":{\"title\":[{\"code\":\"MR\"},{\"code\":\"DR\"}]}}");
+                billing.Answer("api/rest/provider/getTradingConfiguration", "{\"countries\":{\"country\":[{\"countryCode\":\"US\"},{\"countryCode\":\"FR\"}]},"
+                    + "\"currencies\":{\"currency\":[{\"code\":\"EUR\"},{\"code\":\"USD\"},{\"code\":\"GBP\"}]},\"languages\":{\"language\":[{\"code\":\"ENG\"},{\"code\":\"FRA\"}]}}");
+                billing.Answer("api/rest/provider/getCustomerAccountConfiguration", "{\"paymentMethods\":[\"CHECK\",\"Direct Debit\"],\"creditCategories\":{\"creditCategory\":[{\"code\":\"NEWCUSTOMER\"},{\"code\":\"VIP\"}]}}");
+                billing.Answer("api/rest/provider/getInvoicingConfiguration", "{\"billingCycles\":{\"billingCycle\":[{\"code\":\"MONTHLY\"},{\"code\":\"YEARLY\"}]}}");
+                billing.Answer("api/rest/account/businessAccountModel/list", "{\"modules\":[{\"businessAccountModel\":{\"code\":\"Seller - Customer\"}},"
+                    + "{\"businessAccountModel\":{\"code\":\"Customer - Billing Account\"}},{\"businessAccountModel\":{\"code\":\"Billing Account\"}}]}");
+                outputs = host.RunWorkflow(new EltaDex.CustomWorkflowActivity.Configs.EltadexSync(), settings, new Dictionary<string, object>());
+                Console.WriteLine("PublishOptionSetsXML: " + (outputs.ContainsKey("PublishOptionSetsXML") ? outputs["PublishOptionSetsXML"] : "(unset)"));
+                foreach (OptionSetMetadata optionSet in host.Org.OptionSets.Values)
+                    Console.WriteLine("  {0}: {1}", optionSet.Name, string.Join(", ", optionSet.Options.Select(o => o.Label.LocalizedLabels[0].Label + "=" + o.Value)));
             }
         }
 

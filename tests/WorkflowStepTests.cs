@@ -1,0 +1,130 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text;
+using EltaDex.CustomWorkflowActivity.Accs;
+using EltaDex.CustomWorkflowActivity.Configs;
+using Example;
+using Microsoft.Xrm.Sdk;
+using Microsoft.Xrm.Sdk.Messages;
+using Microsoft.Xrm.Sdk.Metadata;
+using Microsoft.Xrm.Sdk.Query;
+using Xunit;
+
+namespace Tests
+{
+    public class TerminateAccountTests : HostTest
+    {
+        private Guid Subscription(Guid account, string name)
+        {
+            return Service.Create(Program.Record("ocl_subscription", "ocl_name", name, "ocl_accountid", new EntityReference("account", account),
+                "statecode", new OptionSetValue(0), "statuscode", new OptionSetValue(1)));
+        }
+
+        private IDictionary<string, object> Terminate(Guid account)
+        {
+            return Host.RunWorkflow(new TerminateAccount(), new EntityReference("account", account), new Dictionary<string, object>
+                { { "Account", new EntityReference("account", account) }, { "TermReason", "Moved away" }, { "TermDate", new DateTime(2026, 12, 31) } });
+        }
+
+        [Fact]
+        public void OkEndsEveryFetchedSubscriptionOfTheAccountOnly()
+        {
+            Guid account = Service.Create(Program.Record("account", "name", "Contoso"));
+            Guid other = Service.Create(Program.Record("account", "name", "Northwind"));
+            Guid[] own = { Subscription(account, "A"), Subscription(account, "B") };
+            Guid foreign = Subscription(other, "C");
+            Billing.Answer("inbound/" + Program.Provider + "/terminateAccount", "{\"result\":\"OK\"}");
+
+            IDictionary<string, object> outputs = Terminate(account);
+
+            Assert.Equal(1, outputs["Proceed"]);
+            foreach (Guid id in own)
+            {
+                Entity subscription = Service.Retrieve("ocl_subscription", id, new ColumnSet(true));
+                Assert.Equal(1, subscription.GetAttributeValue<OptionSetValue>("statecode").Value);
+                Assert.Equal(2, subscription.GetAttributeValue<OptionSetValue>("statuscode").Value);
+                Assert.Equal("Moved away", subscription.GetAttributeValue<string>("ocl_terminationreason"));
+                Assert.Equal(new DateTime(2026, 12, 31), subscription.GetAttributeValue<DateTime>("ocl_terminationdate"));
+            }
+            Assert.Equal(0, Service.Retrieve("ocl_subscription", foreign, new ColumnSet("statecode")).GetAttributeValue<OptionSetValue>("statecode").Value);
+            var request = Billing.Requests.Single();
+            Assert.Equal("POST", request.Method);
+            Assert.Contains("\"terminationReason\":\"MOVED AWAY\"", request.Body);
+            Assert.Contains("\"accountCode\":\"" + account + "\"", request.Body);
+            Assert.Equal("Basic " + Convert.ToBase64String(Encoding.ASCII.GetBytes(Program.User + ":" + Program.Password)), request.Authorization);
+        }
+
+        [Fact]
+        public void AnotherResultChangesNothingAndLeavesProceedUnset()
+        {
+            Guid account = Service.Create(Program.Record("account", "name", "Contoso"));
+            Guid subscription = Subscription(account, "A");
+            Billing.Answer("inbound/" + Program.Provider + "/terminateAccount", "{\"result\":\"KO\"}");
+
+            Assert.False(Terminate(account).ContainsKey("Proceed"));
+            Entity stored = Service.Retrieve("ocl_subscription", subscription, new ColumnSet(true));
+            Assert.Equal(0, stored.GetAttributeValue<OptionSetValue>("statecode").Value);
+            Assert.False(stored.Contains("ocl_terminationreason"));
+        }
+    }
+
+    public class EltadexSaveDefaultsTests : HostTest
+    {
+        [Fact]
+        public void CopiesTheSettingsChoicesOntoAccountDefaultsAndPublishes()
+        {
+            var settings = new EntityReference("ocl_eltadex", Program.SettingsId(Host));
+            Host.RunWorkflow(new EltadexSaveDefaults(), settings, new Dictionary<string, object>());
+
+            Entity record = Service.Retrieve(settings.LogicalName, settings.Id, new ColumnSet(true));
+            var pairs = new[] { ("ocl_language", "ocl_language"), ("ocl_paymentmethod", "ocl_defaultpaymentmethod"), ("ocl_creditcategory", "ocl_creditcategory"), ("ocl_billingcycle", "ocl_defaultbillingcycle") };
+            foreach (var (field, source) in pairs)
+            {
+                var picklist = (PicklistAttributeMetadata)((RetrieveAttributeResponse)Service.Execute(new RetrieveAttributeRequest { EntityLogicalName = "account", LogicalName = field })).AttributeMetadata;
+                Assert.Equal(record.GetAttributeValue<OptionSetValue>(source).Value, picklist.DefaultFormValue);
+            }
+            Assert.Equal(1, Host.Org.Publishes);
+        }
+    }
+
+    public class EltadexSyncTests : HostTest
+    {
+        private IDictionary<string, object> Sync(string titles, string invoicing)
+        {
+            Billing.Answer("api/rest/account/title/list", titles);
+            Billing.Answer("api/rest/provider/getTradingConfiguration", "{}");
+            Billing.Answer("api/rest/provider/getCustomerAccountConfiguration", "{}");
+            Billing.Answer("api/rest/provider/getInvoicingConfiguration", invoicing);
+            Billing.Answer("api/rest/account/businessAccountModel/list", "{}");
+            return Host.RunWorkflow(new EltadexSync(), new EntityReference("ocl_eltadex", Program.SettingsId(Host)), new Dictionary<string, object>());
+        }
+
+        private string Options(string name)
+        {
+            return string.Join(",", Host.Org.OptionSets[name].Options.Select(o => o.Label.LocalizedLabels[0].Label + "=" + o.Value));
+        }
+
+        [Fact]
+        public void InsertsMissingLabelsAfterTheHighestDeletesDroppedOnesAndNamesOnlyChangedLists()
+        {
+            IDictionary<string, object> outputs = Sync("{\"titles\":{\"title\":[{\"code\":\"MR\"},{\"code\":\"MRS\"}]}}",
+                "{\"billingCycles\":{\"billingCycle\":[{\"code\":\"MONTHLY\"},{\"code\":\"YEARLY\"},{\"code\":\"WEEKLY\"}]}}");
+
+            Assert.Equal("MONTHLY=100000000,YEARLY=100000002,WEEKLY=100000003", Options("ocl_billingcycle"));
+            Assert.Equal("MR=100000000,MRS=100000001", Options("ocl_title"));
+            Assert.Equal("<importexportxml><optionsets><optionset>ocl_billingcycle</optionset></optionsets></importexportxml>", outputs["PublishOptionSetsXML"]);
+            Assert.Equal("Basic " + Convert.ToBase64String(Encoding.ASCII.GetBytes(Program.User + ":" + Program.Password)), Billing.Requests[0].Authorization);
+        }
+
+        [Fact]
+        public void NothingToChangeLeavesOutputUnsetAndMissingSectionsLeaveListsAlone()
+        {
+            string before = Options("ocl_billingcycle");
+            IDictionary<string, object> outputs = Sync("{\"titles\":{\"title\":[{\"code\":\"MR\"},{\"code\":\"MRS\"}]}}", "{\"calendars\":{}}");
+
+            Assert.False(outputs.ContainsKey("PublishOptionSetsXML"));
+            Assert.Equal(before, Options("ocl_billingcycle"));
+        }
+    }
+}
