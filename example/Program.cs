@@ -105,6 +105,23 @@ namespace Example
                 Console.WriteLine("PublishOptionSetsXML: " + (outputs.ContainsKey("PublishOptionSetsXML") ? outputs["PublishOptionSetsXML"] : "(unset)"));
                 foreach (OptionSetMetadata optionSet in host.Org.OptionSets.Values)
                     Console.WriteLine("  {0}: {1}", optionSet.Name, string.Join(", ", optionSet.Options.Select(o => o.Label.LocalizedLabels[0].Label + "=" + o.Value)));
+
+                Console.WriteLine("== J4 PostAccountCreate: a new account goes to billing");
+                billing.Answer("api/rest/account/accountHierarchy/createOrUpdateCRMAccountHierarchy/", "{\"status\":\"SUCCESS\"}");
+                Guid fabrikam = host.Create(Record("account", "name", "Fabrikam", "parentaccountid", new EntityReference("account", contoso),
+                    "ocl_accounttype", Choice(host, "ocl_accounttype", "Seller - Customer"), "ocl_billingcycle", Choice(host, "ocl_billingcycle", "MONTHLY"),
+                    "ocl_customercategory", new OptionSetValue(100000000), "address1_city", "Lyon", "emailaddress1", "billing@fabrikam.example"));
+                Console.WriteLine("request: " + billing.Requests.Last().Path + " " + Compact(billing.Requests.Last().Body));
+
+                Console.WriteLine("== J5 PostInvoiceCreate: the invoice PDF becomes a note");
+                billing.Clear();
+                billing.Answer("api/rest/invoice/getXMLInvoice", "{\"actionStatus\":{\"status\":\"PENDING\"}}", "{\"actionStatus\":{\"status\":\"SUCCESS\"}}");
+                billing.Answer("api/rest/invoice/getPdfInvoice", "{\"actionStatus\":{\"status\":\"SUCCESS\",\"errorCode\":null},\"pdfContent\":\"JVBERi0xLjQK\"}");
+                Guid invoice = host.Create(Record("invoice", "name", "INV-0001", "customerid", new EntityReference("account", fabrikam)));
+                Console.WriteLine("getXMLInvoice calls: " + billing.Requests.Count(r => r.Path == "api/rest/invoice/getXMLInvoice"));
+                foreach (Entity note in service.RetrieveMultiple(new QueryExpression("annotation") { ColumnSet = new ColumnSet(true) }).Entities)
+                    Console.WriteLine("note on {0}: {1}, {2}, '{3}', documentbody {4}", note.GetAttributeValue<EntityReference>("objectid").Name,
+                        note["filename"], note["mimetype"], note["notetext"], note["documentbody"]);
             }
         }
 

@@ -130,6 +130,7 @@ namespace CrmHost
         {
             var copy = new Entity(entity.LogicalName, entity.Id);
             foreach (var attribute in entity.Attributes) copy[attribute.Key] = CopyValue(attribute.Value);
+            foreach (var formatted in entity.FormattedValues) copy.FormattedValues[formatted.Key] = formatted.Value;
             return copy;
         }
 
