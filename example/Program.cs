@@ -122,7 +122,38 @@ namespace Example
                 foreach (Entity note in service.RetrieveMultiple(new QueryExpression("annotation") { ColumnSet = new ColumnSet(true) }).Entities)
                     Console.WriteLine("note on {0}: {1}, {2}, '{3}', documentbody {4}", note.GetAttributeValue<EntityReference>("objectid").Name,
                         note["filename"], note["mimetype"], note["notetext"], note["documentbody"]);
+
+                Console.WriteLine("== J6 CustomFieldsPreValidation: a custom String field on account");
+                Guid customField = host.Create(Record("ocl_customfield", "ocl_name", "Region code", "ocl_schemaname", "RegionCode",
+                    "ocl_fieldtype", new OptionSetValue(100000000), "ocl_entity", new OptionSetValue(100000000), "ocl_maxlength", 20));
+                ShowField(host, "ocl_regioncode");
+                Console.WriteLine("== J8 deactivate the field");
+                host.SetState(new EntityReference("ocl_customfield", customField), 1, 2);
+                ShowField(host, "ocl_regioncode");
+                Console.WriteLine("== J8 activate the field");
+                host.SetState(new EntityReference("ocl_customfield", customField), 0, 1);
+                ShowField(host, "ocl_regioncode");
+                Console.WriteLine("== J7 delete the field");
+                host.Delete("ocl_customfield", customField);
+                ShowField(host, "ocl_regioncode");
             }
+        }
+
+        /// <summary>Prints a field's metadata on account, the Custom_Fields rows of account's main form and the publish count.</summary>
+        private static void ShowField(Host host, string logicalName)
+        {
+            AttributeMetadata attribute = host.Org.Attribute("account", logicalName);
+            Console.WriteLine(attribute == null ? "  field: none" : "  field: " + attribute.LogicalName + " " + attribute.AttributeType + " '"
+                + attribute.DisplayName.LocalizedLabels[0].Label + "'" + (attribute is StringAttributeMetadata ? " MaxLength " + ((StringAttributeMetadata)attribute).MaxLength : ""));
+            Console.WriteLine("  Custom_Fields rows: " + FormRows(host));
+            Console.WriteLine("  publishes: " + host.Org.Publishes);
+        }
+
+        /// <summary>The rows of the Custom_Fields section of account's main form.</summary>
+        public static string FormRows(Host host)
+        {
+            string formXml = host.Service.RetrieveMultiple(new QueryExpression("systemform") { ColumnSet = new ColumnSet("formxml") }).Entities[0].GetAttributeValue<string>("formxml");
+            return System.Xml.Linq.XElement.Parse(formXml).Descendants("section").First(s => (string)s.Attribute("name") == "Custom_Fields").Element("rows").ToString(System.Xml.Linq.SaveOptions.DisableFormatting);
         }
 
         private static string Compact(string text)
