@@ -55,7 +55,7 @@ namespace Plugins.Quotes
                     // CRM stores dates in UTC, but the billing system receives only yyyy-MM-dd.
                     // Converting to the user's zone first stops the calendar day from shifting,
                     // for example 23:00 UTC the day before local midnight.
-                    subs.EndAgreementDate = RetrieveLocalTimeFromUTCTime(subs.EndAgreementDate, service);
+                    if (subs.EndAgreementDate != DateTime.MinValue) subs.EndAgreementDate = RetrieveLocalTimeFromUTCTime(subs.EndAgreementDate, service);
 
                     // Logic for Subscription Date
                     subs.SubscriptionDate = contextEntity.Contains("ocl_sub_startdate") ? contextEntity.GetAttributeValue<DateTime>("ocl_sub_startdate") : preImage.GetAttributeValue<DateTime>("ocl_sub_startdate");
@@ -67,7 +67,7 @@ namespace Plugins.Quotes
                     {
                         throw new InvalidPluginExecutionException("Error retrieving Subscription Start Date from CRM. Please make sure the field is correctly filled in.");
                     }
-                    subs.SubscriptionDate = RetrieveLocalTimeFromUTCTime(subs.SubscriptionDate, service);
+                    if (subs.SubscriptionDate != DateTime.MinValue) subs.SubscriptionDate = RetrieveLocalTimeFromUTCTime(subs.SubscriptionDate, service);
                     tracingService.Trace("Subscription Start Date after TimeZone: " + subs.SubscriptionDate.ToString("yyyy-MM-dd"));
 
                     // Logic for Termination Date
