@@ -139,29 +139,29 @@ namespace Example
 
                 Console.WriteLine("== J10 QuoteUpdate: the quote closes as an offer (ocl_typedevis 0)");
                 Guid original = service.Create(Record("ocl_subscription", "ocl_name", "SUB-0042", "ocl_accountid", new EntityReference("account", contoso), "statecode", new OptionSetValue(0), "statuscode", new OptionSetValue(1)));
-                Service(host, null, original, "FIBER_1G", "speed", "speed:1000");
-                Service(host, null, original, "TV_PACK", "channels", "basic");
+                ServiceLine(host, null, original, "FIBER_1G", "speed", "speed:1000");
+                ServiceLine(host, null, original, "TV_PACK", "channels", "basic");
                 service.Update(new Entity("quote", quote) { ["quotenumber"] = "QUO-1001", ["ocl_typedevis"] = new OptionSetValue(0), ["ocl_offerid"] = "OFFER_FIBER", ["ocl_offername"] = "Fiber",
                     ["ocl_sub_startdate"] = new DateTime(2026, 12, 31, 23, 0, 0, DateTimeKind.Utc), ["ocl_contractduration"] = 12, ["ocl_endagreementdate"] = new DateTime(2027, 12, 31, 23, 0, 0, DateTimeKind.Utc) });
-                Service(host, quote, null, "FIBER_1G", "speed", "speed:1000");
-                Service(host, quote, null, "ROUTER", "model", null);
-                Service(host, quote, null, "STATIC_IP", "count", "2");
-                CloseQuote(host, billing, quote);
+                ServiceLine(host, quote, null, "FIBER_1G", "speed", "speed:1000");
+                ServiceLine(host, quote, null, "ROUTER", "model", null);
+                ServiceLine(host, quote, null, "STATIC_IP", "count", "2");
+                CloseQuote(host, billing, quote, null);
 
                 Console.WriteLine("== J11 QuoteUpdate: a renewal of SUB-0042 closes (ocl_typedevis 1)");
                 Guid renewal = host.Create(Record("quote", "name", "Renewal", "opportunityid", new EntityReference("opportunity", opportunity), "customerid", new EntityReference("account", contoso),
                     "quotenumber", "QUO-1002", "ocl_typedevis", new OptionSetValue(1), "ocl_originalsubscription", new EntityReference("ocl_subscription", original), "ocl_offerid", "OFFER_FIBER_PLUS",
-                    "ocl_sub_startdate", new DateTime(2027, 3, 1), "ocl_contractduration", 24, "ocl_endagreementdate", new DateTime(2029, 3, 1), "ocl_renewaldate", new DateTime(2027, 2, 28)));
-                Service(host, renewal, null, "FIBER_10G", "speed", "speed:10000");
-                CloseQuote(host, billing, renewal);
+                    "ocl_sub_startdate", new DateTime(2027, 2, 28, 23, 0, 0, DateTimeKind.Utc), "ocl_contractduration", 24, "ocl_endagreementdate", new DateTime(2029, 2, 28, 23, 0, 0, DateTimeKind.Utc), "ocl_renewaldate", new DateTime(2027, 2, 28)));
+                ServiceLine(host, renewal, null, "FIBER_10G", "speed", "speed:10000");
+                CloseQuote(host, billing, renewal, original);
 
                 Console.WriteLine("== J12 QuoteUpdate: a termination of SUB-0043 closes (ocl_typedevis 2)");
                 Guid ending = service.Create(Record("ocl_subscription", "ocl_name", "SUB-0043", "ocl_accountid", new EntityReference("account", contoso), "statecode", new OptionSetValue(0), "statuscode", new OptionSetValue(1)));
                 Guid termination = host.Create(Record("quote", "name", "Termination", "customerid", new EntityReference("account", contoso), "quotenumber", "QUO-1003",
                     "ocl_typedevis", new OptionSetValue(2), "ocl_originalsubscription", new EntityReference("ocl_subscription", ending), "ocl_endagreementdate", new DateTime(2027, 6, 30, 22, 0, 0, DateTimeKind.Utc)));
-                Service(host, termination, null, "TV_PACK", "channels", "basic");
-                Service(host, termination, null, "STATIC_IP", "count", "2");
-                CloseQuote(host, billing, termination);
+                ServiceLine(host, termination, null, "TV_PACK", "channels", "basic");
+                ServiceLine(host, termination, null, "STATIC_IP", "count", "2");
+                CloseQuote(host, billing, termination, ending);
 
                 Console.WriteLine("== J13 SendQuoteByEmail");
                 billing.Clear();
@@ -174,7 +174,7 @@ namespace Example
         }
 
         /// <summary>A quote line (ocl_listofservices) of a quote or of a subscription.</summary>
-        public static Guid Service(Host host, Guid? quote, Guid? subscription, string name, string matrice, string filterCriteria)
+        public static Guid ServiceLine(Host host, Guid? quote, Guid? subscription, string name, string matrice, string filterCriteria)
         {
             Entity line = Record("ocl_listofservices", "ocl_name", name, "ocl_matrice", matrice, "ocl_filtercriteria", filterCriteria, "ocl_quantity", 1);
             if (quote != null) line["ocl_quote"] = new EntityReference("quote", quote.Value);
@@ -182,8 +182,8 @@ namespace Example
             return host.Service.Create(line);
         }
 
-        /// <summary>Closes a quote through the host, then prints the subscriptions, the quote's link, its services' links and the billing requests.</summary>
-        private static void CloseQuote(Host host, Billing billing, Guid quote)
+        /// <summary>Closes a quote through the host, then prints the original and the new subscription, the services' links and the billing requests.</summary>
+        private static void CloseQuote(Host host, Billing billing, Guid quote, Guid? original)
         {
             billing.Clear();
             billing.Answer("api/rest/orderManagement/productOrder", "{\"status\":\"SUCCESS\"}");
@@ -192,12 +192,16 @@ namespace Example
             billing.Answer("api/rest/billing/subscription/terminate", "{\"status\":\"SUCCESS\"}");
             host.Update(new Entity("quote", quote) { ["statecode"] = new OptionSetValue(1) });
             IOrganizationService service = host.Service;
-            foreach (Entity subscription in service.RetrieveMultiple(new QueryExpression("ocl_subscription") { ColumnSet = new ColumnSet(true) }).Entities.Where(s => s.Contains("ocl_subscriptiondate") || s.GetAttributeValue<string>("ocl_name").StartsWith("SUB-004")))
-                Console.WriteLine("  subscription {0}: statecode {1}, statuscode {2}, subscriptiondate {3:yyyy-MM-dd HH:mm}, terminationdate {4:yyyy-MM-dd HH:mm}", subscription["ocl_name"],
-                    subscription.GetAttributeValue<OptionSetValue>("statecode")?.Value, subscription.GetAttributeValue<OptionSetValue>("statuscode")?.Value,
-                    subscription.GetAttributeValue<DateTime?>("ocl_subscriptiondate"), subscription.GetAttributeValue<DateTime?>("ocl_terminationdate"));
+            if (original != null)
+            {
+                Entity ended = service.Retrieve("ocl_subscription", original.Value, new ColumnSet(true));
+                Console.WriteLine("  original subscription {0}: statecode {1}, statuscode {2}", ended["ocl_name"],
+                    ended.GetAttributeValue<OptionSetValue>("statecode").Value, ended.GetAttributeValue<OptionSetValue>("statuscode").Value);
+            }
             Entity closed = service.Retrieve("quote", quote, new ColumnSet("name", "ocl_subscription"));
-            Console.WriteLine("  quote {0}: ocl_subscription {1}", closed["name"], closed.GetAttributeValue<EntityReference>("ocl_subscription")?.Name);
+            Entity created = service.Retrieve("ocl_subscription", closed.GetAttributeValue<EntityReference>("ocl_subscription").Id, new ColumnSet(true));
+            Console.WriteLine("  quote {0}: ocl_subscription {1}, a new record with subscriptiondate {2:yyyy-MM-dd HH:mm}, terminationdate {3:yyyy-MM-dd HH:mm}",
+                closed["name"], created["ocl_name"], created["ocl_subscriptiondate"], created["ocl_terminationdate"]);
             foreach (Entity line in service.RetrieveMultiple(new QueryExpression("ocl_listofservices") { ColumnSet = new ColumnSet(true) }).Entities.Where(l => l.GetAttributeValue<EntityReference>("ocl_quote")?.Id == quote))
                 Console.WriteLine("  service {0}: ocl_subscription {1}", line["ocl_name"], line.GetAttributeValue<EntityReference>("ocl_subscription")?.Name);
             foreach (Billing.Request request in billing.Requests)

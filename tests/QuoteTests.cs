@@ -63,7 +63,7 @@ namespace Tests
         {
             Guid quote = Quote("quotenumber", "QUO-1", "ocl_typedevis", new OptionSetValue(0), "ocl_offerid", "OFFER", "ocl_contractduration", 12,
                 "ocl_sub_startdate", new DateTime(2026, 12, 31, 23, 0, 0, DateTimeKind.Utc), "ocl_endagreementdate", new DateTime(2027, 12, 31, 23, 0, 0, DateTimeKind.Utc));
-            Guid[] lines = { Program.Service(Host, quote, null, "FIBER", "speed", "speed:1000"), Program.Service(Host, quote, null, "ROUTER", "model", null), Program.Service(Host, quote, null, "IP", "count", "2") };
+            Guid[] lines = { Program.ServiceLine(Host, quote, null, "FIBER", "speed", "speed:1000"), Program.ServiceLine(Host, quote, null, "ROUTER", "model", null), Program.ServiceLine(Host, quote, null, "IP", "count", "2") };
 
             Close(quote);
 
@@ -126,8 +126,8 @@ namespace Tests
             Guid original = Subscription("SUB-43");
             Guid quote = Quote("quotenumber", "QUO-3", "ocl_typedevis", new OptionSetValue(2), "ocl_originalsubscription", new EntityReference("ocl_subscription", original),
                 "ocl_endagreementdate", new DateTime(2027, 6, 30, 22, 0, 0, DateTimeKind.Utc));
-            Program.Service(Host, quote, null, "TV", "channels", "basic");
-            Program.Service(Host, quote, null, "IP", "count", "2");
+            Program.ServiceLine(Host, quote, null, "TV", "channels", "basic");
+            Program.ServiceLine(Host, quote, null, "IP", "count", "2");
 
             Close(quote);
 

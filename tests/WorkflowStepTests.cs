@@ -118,6 +118,17 @@ namespace Tests
         }
 
         [Fact]
+        public void AFailingCallStopsTheStepBeforeAnyListChanges()
+        {
+            string before = Options("ocl_title");
+            Billing.Answer("api/rest/account/title/list", "{\"titles\":{\"title\":[{\"code\":\"DR\"}]}}");
+            Billing.Answer("api/rest/provider/getTradingConfiguration", 500, "");
+
+            Assert.Throws<InvalidPluginExecutionException>(() => Host.RunWorkflow(new EltadexSync(), new EntityReference("ocl_eltadex", Program.SettingsId(Host)), new Dictionary<string, object>()));
+            Assert.Equal(before, Options("ocl_title"));
+        }
+
+        [Fact]
         public void NothingToChangeLeavesOutputUnsetAndMissingSectionsLeaveListsAlone()
         {
             string before = Options("ocl_billingcycle");

@@ -60,9 +60,8 @@ namespace Plugins.Quotes
                     // Logic for Subscription Date
                     subs.SubscriptionDate = contextEntity.Contains("ocl_sub_startdate") ? contextEntity.GetAttributeValue<DateTime>("ocl_sub_startdate") : preImage.GetAttributeValue<DateTime>("ocl_sub_startdate");
                     tracingService.Trace("Subscription Start Date: " + subs.SubscriptionDate.ToString("yyyy-MM-dd"));
-                    // A missing start date is allowed only for terminations (type 2). Every other
-                    // type needs it before the time zone conversion, because DateTime.MinValue
-                    // would be converted as a real date.
+                    // A missing start date is allowed only for terminations (type 2), which are
+                    // given today's date when the record is created. It is not converted below.
                     if (DateTime.Equals(subs.SubscriptionDate, DateTime.MinValue) && type != 2)
                     {
                         throw new InvalidPluginExecutionException("Error retrieving Subscription Start Date from CRM. Please make sure the field is correctly filled in.");

@@ -23,7 +23,6 @@ namespace CrmHost
             var metadata = new EntityMetadata { LogicalName = logicalName };
             SetHidden(metadata, "ObjectTypeCode", (int?)objectTypeCode);
             SetHidden(metadata, "PrimaryNameAttribute", primaryName);
-            SetHidden(metadata, "PrimaryIdAttribute", logicalName + "id");
             SetHidden(metadata, "Attributes", new AttributeMetadata[0]);
             Entities[logicalName] = metadata;
             foreach (var attribute in attributes) PutAttribute(logicalName, attribute);
