@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Text.Json;
 using Example;
 using Microsoft.Xrm.Sdk;
 using Microsoft.Xrm.Sdk.Query;
@@ -14,7 +15,7 @@ namespace Tests
 
         private Entity Account(string type, EntityReference parent)
         {
-            Entity account = Program.Record("account", "name", "Fabrikam", "ocl_billingcycle", Program.Choice(Host, "ocl_billingcycle", "YEARLY"),
+            Entity account = Program.Record("account", "name", "Fabrikam \"Café\" \\ Lyon", "ocl_billingcycle", Program.Choice(Host, "ocl_billingcycle", "YEARLY"),
                 "ocl_customercategory", new OptionSetValue(100000001), "ocl_accounttype", Program.Choice(Host, "ocl_accounttype", type));
             if (parent != null) account["parentaccountid"] = parent;
             return account;
@@ -28,7 +29,10 @@ namespace Tests
 
             Host.Create(Account("Seller - Customer", parent));
             Guid child = Host.Create(Account("Billing Account", parent));
-            Host.Create(Account("Billing Account", null));
+            Entity bare = Account("Billing Account", null);
+            bare.Attributes.Remove("ocl_billingcycle");
+            bare.Attributes.Remove("ocl_customercategory");
+            Host.Create(bare);
 
             string[] bodies = Billing.Requests.Select(r => r.Body.Replace(" ", "")).ToArray();
             Assert.Contains("\"crmAccountType\":\"S_C\"", bodies[0]);
@@ -36,9 +40,13 @@ namespace Tests
             Assert.Contains("\"crmAccountType\":\"BA\"", bodies[1]);
             Assert.Contains("\"crmParentCode\":\"" + parent.Id + "\"", bodies[1]);
             Assert.Contains("\"code\":\"" + child + "\"", bodies[1]);
+            Assert.Contains("\"billingCycle\":\"YEARLY\"", bodies[1]);
+            Assert.Contains("\"customerCategory\":\"Residential\"", bodies[1]);
+            using (JsonDocument json = JsonDocument.Parse(Billing.Requests[0].Body))
+                Assert.Equal("Fabrikam \"Café\" \\ Lyon", json.RootElement.GetProperty("name").GetProperty("lastName").GetString());
             Assert.Contains("\"crmParentCode\":\"DEFAULT_PARENT\"", bodies[2]);
             foreach (string expected in new[] { "\"language\":\"ENG\"", "\"paymentMethod\":\"DIRECTDEBIT\"", "\"creditCategory\":\"NEWCUSTOMER\"",
-                "\"currency\":\"EUR\"", "\"country\":\"US\"", "\"billingCycle\":\"YEARLY\"", "\"customerCategory\":\"Residential\"" })
+                "\"currency\":\"EUR\"", "\"country\":\"US\"", "\"billingCycle\":\"MONTHLY\"", "\"customerCategory\":\"\"" })
                 Assert.Contains(expected, bodies[2]);
         }
 

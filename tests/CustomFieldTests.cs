@@ -5,6 +5,7 @@ using CrmHost;
 using Example;
 using Microsoft.Xrm.Sdk;
 using Microsoft.Xrm.Sdk.Metadata;
+using Microsoft.Xrm.Sdk.Query;
 using Plugins.CustomFields;
 using Xunit;
 
@@ -15,21 +16,34 @@ namespace Tests
         private const int String = 100000000, Integer = 100000001, OptionSet = 100000002, Account = 100000000;
         private const string IntClassId = "{C6D124CA-7EDA-4A60-AEA9-7FB8D318B68F}", PickListClassId = "{3EF39988-22BB-4f0b-BBBE-64B5A3748AEE}";
 
-        private Guid Field(string schemaName, int type, params object[] settings)
+        private static Entity FieldRecord(string schemaName, int type, params object[] settings)
         {
             Entity field = Program.Record("ocl_customfield", settings);
             field["ocl_name"] = schemaName + " label";
             field["ocl_schemaname"] = schemaName;
             field["ocl_fieldtype"] = new OptionSetValue(type);
             field["ocl_entity"] = new OptionSetValue(Account);
-            return Host.Create(field);
+            return field;
+        }
+
+        private Guid Field(string schemaName, int type, params object[] settings)
+        {
+            return Host.Create(FieldRecord(schemaName, type, settings));
+        }
+
+        private static Host Bare(IPlugin plugin)
+        {
+            var host = new Host();
+            Schema.Load(host.Org);
+            host.Register(plugin, "Create", "ocl_customfield", 10);
+            return host;
         }
 
         /// <summary>The datafieldname and classid of each row in account's Custom_Fields section.</summary>
         private string[] Rows()
         {
             return XElement.Parse(Program.FormRows(Host)).Elements("row")
-                .Select(r => r.Descendants("control").First()).Select(c => (string)c.Attribute("datafieldname") + " " + (string)c.Attribute("classid")).ToArray();
+                .SelectMany(r => r.Descendants("control").Take(1)).Select(c => (string)c.Attribute("datafieldname") + " " + (string)c.Attribute("classid")).ToArray();
         }
 
         [Fact]
@@ -48,6 +62,42 @@ namespace Tests
             Assert.Equal("Code label", Host.Org.Attribute("account", "ocl_code").DisplayName.LocalizedLabels[0].Label);
             Assert.Equal(new[] { "ocl_code " + Schema.StringClassId, "ocl_seats " + IntClassId, "ocl_tier " + PickListClassId }, Rows());
             Assert.Equal(3, Host.Org.Publishes);
+        }
+
+        [Fact]
+        public void AnIntegerFieldWithBlankBoundsLeavesThemToThePlatform()
+        {
+            Field("Seats", Integer);
+
+            var seats = (IntegerAttributeMetadata)Host.Org.Attribute("account", "ocl_seats");
+            Assert.Null(seats.MinValue);
+            Assert.Null(seats.MaxValue);
+        }
+
+        [Fact]
+        public void AFrenchSpeakingUserGetsFrenchLabelsAndTheTypeIsStillReadInEnglish()
+        {
+            Service.Update(new Entity("usersettings", Host.UserId) { ["uilanguageid"] = 1036 });
+            var types = ((PicklistAttributeMetadata)Host.Org.Attribute("ocl_customfield", "ocl_fieldtype")).OptionSet.Options;
+            foreach (var (option, french) in types.Zip(new[] { "Texte", "Entier", "Groupe d'options" })) option.Label.LocalizedLabels.Add(new LocalizedLabel(french, 1036));
+
+            Field("Code", String, "ocl_maxlength", 20);
+
+            Assert.Equal(1036, Host.Org.Attribute("account", "ocl_code").DisplayName.LocalizedLabels.Single().LanguageCode);
+        }
+
+        [Fact]
+        public void ACreateStartedMeanwhileOnTheSameInstanceLeavesThisCallsContextAlone()
+        {
+            var plugin = new CustomFieldsPreValidation();
+            Host other = Bare(plugin);
+            Host host = Bare(new Meanwhile(plugin, () => other.Create(FieldRecord("Seats", Integer))));
+
+            host.Create(FieldRecord("Code", String, "ocl_maxlength", 20));
+
+            Assert.NotNull(host.Org.Attribute("account", "ocl_code"));
+            Assert.Null(other.Org.Attribute("account", "ocl_code"));
+            Assert.NotNull(other.Org.Attribute("account", "ocl_seats"));
         }
 
         [Fact]
@@ -83,6 +133,24 @@ namespace Tests
 
             Host.SetState(new EntityReference("ocl_customfield", seats), 0, 1);
             Assert.Equal(new[] { "ocl_seats " + IntClassId }, Rows());
+        }
+
+        [Fact]
+        public void ASpacerCellInTheSectionIsPassedOverWhenARowIsTakenOff()
+        {
+            Entity form = Service.RetrieveMultiple(new QueryExpression("systemform") { ColumnSet = new ColumnSet("formxml") }).Entities[0];
+            form["formxml"] = ((string)form["formxml"]).Replace("<section name='Custom_Fields'><rows>", "<section name='Custom_Fields'><rows><row><cell id='{0D5E4B1A-2C3F-4A6B-9D8E-7F1A2B3C4D5E}' userspacer='true' /></row>");
+            Service.Update(form);
+            Guid code = Field("Code", String, "ocl_maxlength", 20);
+
+            Host.SetState(new EntityReference("ocl_customfield", code), 1, 2);
+            Assert.Empty(Rows());
+            Host.SetState(new EntityReference("ocl_customfield", code), 0, 1);
+            Host.Delete("ocl_customfield", code);
+
+            Assert.Empty(Rows());
+            Assert.Null(Host.Org.Attribute("account", "ocl_code"));
+            Assert.Contains("userspacer", Program.FormRows(Host));
         }
 
         [Fact]

@@ -63,7 +63,7 @@ namespace Tests
         {
             Guid quote = Quote("quotenumber", "QUO-1", "ocl_typedevis", new OptionSetValue(0), "ocl_offerid", "OFFER", "ocl_contractduration", 12,
                 "ocl_sub_startdate", new DateTime(2026, 12, 31, 23, 0, 0, DateTimeKind.Utc), "ocl_endagreementdate", new DateTime(2027, 12, 31, 23, 0, 0, DateTimeKind.Utc));
-            Guid[] lines = { Program.ServiceLine(Host, quote, null, "FIBER", "speed", "speed:1000"), Program.ServiceLine(Host, quote, null, "ROUTER", "model", null), Program.ServiceLine(Host, quote, null, "IP", "count", "2") };
+            Guid[] lines = { Program.ServiceLine(Host, quote, null, "FIBRE_DÉDIÉE", "speed", "speed:1000"), Program.ServiceLine(Host, quote, null, "ROUTER", "model", null), Program.ServiceLine(Host, quote, null, "IP", "count", "2") };
 
             Close(quote);
 
@@ -76,11 +76,23 @@ namespace Tests
             var request = Billing.Requests.Single();
             Assert.Equal("api/rest/orderManagement/productOrder", request.Path);
             string body = Regex.Replace(request.Body, @"\s", "");
-            Assert.Contains("\"value\":\"FIBER\"", body);
+            Assert.Contains("\"value\":\"FIBRE_DÉDIÉE\"", body);
             Assert.Contains("\"name\":\"speed\",\"value\":\"{speed:1000}\"", body);
             Assert.Contains("\"value\":\"IP\"", body);
             Assert.DoesNotContain("ROUTER", body);
             Assert.Contains("\"value\":\"2027-01-01\"", body);
+        }
+
+        [Fact]
+        public void AQuoteWithoutEndAgreementDateGetsTodayOnItsSubscription()
+        {
+            Guid quote = Quote("quotenumber", "QUO-4", "ocl_typedevis", new OptionSetValue(0), "ocl_offerid", "OFFER", "ocl_contractduration", 12,
+                "ocl_sub_startdate", new DateTime(2026, 12, 31, 23, 0, 0, DateTimeKind.Utc));
+
+            Close(quote);
+
+            Entity subscription = Retrieve("ocl_subscription", Retrieve("quote", quote).GetAttributeValue<EntityReference>("ocl_subscription").Id);
+            Assert.Equal(DateTime.Today, subscription.GetAttributeValue<DateTime>("ocl_endagreementdate"));
         }
 
         [Fact]

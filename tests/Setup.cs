@@ -1,4 +1,4 @@
 using Xunit;
 
-// The workflow steps keep their services in static fields, so the tests run one at a time.
+// The tests run one at a time, so no two billing listeners race for the same free port.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]

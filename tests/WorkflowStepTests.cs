@@ -1,9 +1,11 @@
 using System;
+using System.Activities;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using EltaDex.CustomWorkflowActivity.Accs;
 using EltaDex.CustomWorkflowActivity.Configs;
+using CrmHost;
 using Example;
 using Microsoft.Xrm.Sdk;
 using Microsoft.Xrm.Sdk.Messages;
@@ -21,10 +23,14 @@ namespace Tests
                 "statecode", new OptionSetValue(0), "statuscode", new OptionSetValue(1)));
         }
 
+        private static Dictionary<string, object> Inputs(Guid account)
+        {
+            return new Dictionary<string, object> { { "Account", new EntityReference("account", account) }, { "TermReason", "Déménagé" }, { "TermDate", new DateTime(2026, 12, 31) } };
+        }
+
         private IDictionary<string, object> Terminate(Guid account)
         {
-            return Host.RunWorkflow(new TerminateAccount(), new EntityReference("account", account), new Dictionary<string, object>
-                { { "Account", new EntityReference("account", account) }, { "TermReason", "Moved away" }, { "TermDate", new DateTime(2026, 12, 31) } });
+            return Host.RunWorkflow(new TerminateAccount(), new EntityReference("account", account), Inputs(account));
         }
 
         [Fact]
@@ -44,13 +50,13 @@ namespace Tests
                 Entity subscription = Service.Retrieve("ocl_subscription", id, new ColumnSet(true));
                 Assert.Equal(1, subscription.GetAttributeValue<OptionSetValue>("statecode").Value);
                 Assert.Equal(2, subscription.GetAttributeValue<OptionSetValue>("statuscode").Value);
-                Assert.Equal("Moved away", subscription.GetAttributeValue<string>("ocl_terminationreason"));
+                Assert.Equal("Déménagé", subscription.GetAttributeValue<string>("ocl_terminationreason"));
                 Assert.Equal(new DateTime(2026, 12, 31), subscription.GetAttributeValue<DateTime>("ocl_terminationdate"));
             }
             Assert.Equal(0, Service.Retrieve("ocl_subscription", foreign, new ColumnSet("statecode")).GetAttributeValue<OptionSetValue>("statecode").Value);
             var request = Billing.Requests.Single();
             Assert.Equal("POST", request.Method);
-            Assert.Contains("\"terminationReason\":\"MOVED AWAY\"", request.Body);
+            Assert.Contains("\"terminationReason\":\"DÉMÉNAGÉ\"", request.Body);
             Assert.Contains("\"accountCode\":\"" + account + "\"", request.Body);
             Assert.Equal("Basic " + Convert.ToBase64String(Encoding.ASCII.GetBytes(Program.User + ":" + Program.Password)), request.Authorization);
         }
@@ -66,6 +72,20 @@ namespace Tests
             Entity stored = Service.Retrieve("ocl_subscription", subscription, new ColumnSet(true));
             Assert.Equal(0, stored.GetAttributeValue<OptionSetValue>("statecode").Value);
             Assert.False(stored.Contains("ocl_terminationreason"));
+        }
+
+        [Fact]
+        public void ASubscriptionUpdateThatFailsFailsTheStep()
+        {
+            Guid account = Service.Create(Program.Record("account", "name", "Contoso"));
+            Guid first = Subscription(account, "A");
+            Subscription(account, "B");
+            Billing.Answer("inbound/" + Program.Provider + "/terminateAccount", "{\"result\":\"OK\"}");
+            // The first subscription goes after the step has read it, so its update fails.
+            var step = new Meanwhile(new TerminateAccount(), () => Service.Delete("ocl_subscription", first), Inputs(account));
+
+            var error = Assert.Throws<InvalidPluginExecutionException>(() => Host.RunWorkflow(step, new EntityReference("account", account), null));
+            Assert.Contains("subscription update failed", error.Message);
         }
     }
 
@@ -86,23 +106,40 @@ namespace Tests
             }
             Assert.Equal(1, Host.Org.Publishes);
         }
+
+        [Fact]
+        public void ARunStartedMeanwhileOnTheSameStepLeavesThisRunsConnectionAlone()
+        {
+            var step = new EltadexSaveDefaults();
+            Host other = Program.Start(Billing.Url);
+            Host.RunWorkflow(new Meanwhile(step, () => other.RunWorkflow(step, new EntityReference("ocl_eltadex", Program.SettingsId(other)), null)),
+                new EntityReference("ocl_eltadex", Program.SettingsId(Host)), null);
+
+            Assert.Equal(1, Host.Org.Publishes);
+            Assert.Equal(1, other.Org.Publishes);
+        }
     }
 
     public class EltadexSyncTests : HostTest
     {
-        private IDictionary<string, object> Sync(string titles, string invoicing)
+        private IDictionary<string, object> Sync(string titles, string invoicing, CodeActivity step = null)
         {
             Billing.Answer("api/rest/account/title/list", titles);
             Billing.Answer("api/rest/provider/getTradingConfiguration", "{}");
             Billing.Answer("api/rest/provider/getCustomerAccountConfiguration", "{}");
             Billing.Answer("api/rest/provider/getInvoicingConfiguration", invoicing);
             Billing.Answer("api/rest/account/businessAccountModel/list", "{}");
-            return Host.RunWorkflow(new EltadexSync(), new EntityReference("ocl_eltadex", Program.SettingsId(Host)), new Dictionary<string, object>());
+            return Host.RunWorkflow(step ?? new EltadexSync(), new EntityReference("ocl_eltadex", Program.SettingsId(Host)), new Dictionary<string, object>());
+        }
+
+        private static string Options(Host host, string name)
+        {
+            return string.Join(",", host.Org.OptionSets[name].Options.Select(o => o.Label.LocalizedLabels[0].Label + "=" + o.Value));
         }
 
         private string Options(string name)
         {
-            return string.Join(",", Host.Org.OptionSets[name].Options.Select(o => o.Label.LocalizedLabels[0].Label + "=" + o.Value));
+            return Options(Host, name);
         }
 
         [Fact]
@@ -136,6 +173,18 @@ namespace Tests
 
             Assert.False(outputs.ContainsKey("PublishOptionSetsXML"));
             Assert.Equal(before, Options("ocl_billingcycle"));
+        }
+
+        [Fact]
+        public void ARunStartedMeanwhileOnTheSameStepLeavesThisRunsConnectionAlone()
+        {
+            var step = new EltadexSync();
+            Host other = Program.Start(Billing.Url);
+            Sync("{\"titles\":{\"title\":[{\"code\":\"MR\"},{\"code\":\"DR\"}]}}", "{}",
+                new Meanwhile(step, () => other.RunWorkflow(step, new EntityReference("ocl_eltadex", Program.SettingsId(other)), null)));
+
+            Assert.Equal("MR=100000000,DR=100000002", Options("ocl_title"));
+            Assert.Equal("MR=100000000,DR=100000002", Options(other, "ocl_title"));
         }
     }
 }

@@ -1,5 +1,6 @@
 using System;
 using System.Activities;
+using System.Linq;
 using Microsoft.Xrm.Sdk;
 using Microsoft.Xrm.Sdk.Metadata;
 using Microsoft.Xrm.Sdk.Messages;
@@ -16,13 +17,13 @@ namespace EltaDex.CustomWorkflowActivity.Configs
     /// </summary>
     public class EltadexSaveDefaults : CodeActivity
     {
-        private static ITracingService tracingService;
-        private static Cyvator.CrmConnector crmConn;
+        [ThreadStatic] private static ITracingService tracingService;
+        [ThreadStatic] private static Cyvator.CrmConnector crmConn;
 
         protected override void Execute(CodeActivityContext executionContext)
         {
-            // The tracing service and connector are static, so every run overwrites them;
-            // concurrent runs in one process share these fields.
+            // The tracing service and connector are static per thread, so a run that starts
+            // meanwhile on another thread keeps its own.
             tracingService = executionContext.GetExtension<ITracingService>();
             tracingService.Trace("Got Tracing Service");
 
@@ -45,8 +46,10 @@ namespace EltaDex.CustomWorkflowActivity.Configs
                                                      context.PrimaryEntityId,
                                                      new ColumnSet("ocl_language", "ocl_defaultpaymentmethod", "ocl_creditcategory", "ocl_defaultbillingcycle"));
 
-            // GetAttributeValue returns null for an empty choice, so reading .Value throws if any
-            // of these four fields is unset on the settings record.
+            // GetAttributeValue returns null for an empty choice, so each of these four fields
+            // must be set on the settings record.
+            foreach (string field in new[] { "ocl_language", "ocl_defaultpaymentmethod", "ocl_creditcategory", "ocl_defaultbillingcycle" })
+                if (entity.GetAttributeValue<OptionSetValue>(field) == null) throw new InvalidPluginExecutionException("EltadexSaveDefaults.Execute(), the settings record has no value in " + field + ".");
             int language = entity.GetAttributeValue<OptionSetValue>("ocl_language").Value;
             int paymentMethod = entity.GetAttributeValue<OptionSetValue>("ocl_defaultpaymentmethod").Value;
             int creditCategory = entity.GetAttributeValue<OptionSetValue>("ocl_creditcategory").Value;
@@ -61,8 +64,8 @@ namespace EltaDex.CustomWorkflowActivity.Configs
             PicklistAttributeMetadata creditCategoryPicklist = (PicklistAttributeMetadata)getAttribute(entityName, "ocl_creditcategory");
             PicklistAttributeMetadata billingCyclePicklist = (PicklistAttributeMetadata)getAttribute(entityName, "ocl_billingcycle");
 
-            // With ContinueOnError, a failed update does not stop the rest or the publish, and
-            // failures are only reported in the response, which is not read here.
+            // With ContinueOnError, a failed update does not stop the rest or the publish; the
+            // first failure in the response then fails the step.
             ExecuteMultipleRequest requestWithResults = new ExecuteMultipleRequest()
             {
                 Settings = new ExecuteMultipleSettings()
@@ -80,7 +83,8 @@ namespace EltaDex.CustomWorkflowActivity.Configs
             // Publish goes last so it runs after the four attribute updates in this ordered batch.
             requestWithResults.Requests.Add(new PublishAllXmlRequest());
                     
-            crmConn.Service.Execute(requestWithResults);
+            ExecuteMultipleResponse responses = (ExecuteMultipleResponse)crmConn.Service.Execute(requestWithResults);
+            if (responses.IsFaulted) throw new InvalidPluginExecutionException("EltadexSaveDefaults.Execute(), default update failed: " + responses.Responses.First(r => r.Fault != null).Fault.Message);
         }
 
         /// <summary>

@@ -310,26 +310,27 @@ namespace EltaDex.CustomWorkflowActivity.Configs
                                               "api/rest/account/businessAccountModel/list" };
 
         /// <summary>
-        /// Static and reused across runs, so it is cleared at the start of each Execute.
+        /// Static per thread, so a run that starts meanwhile on another thread keeps its own; the
+        /// list is made anew at the start of each Execute.
         /// </summary>
-        private static List<string> _publishOptionSets = new List<string>();
-        private static TitlesWSResponse _titles;
-        private static TradingConfigWSResponse _tradingConfig;
-        private static CustomerAccConfigWSResponse _customerAccConfig;
-        private static InvoicingConfigWSResponse _invoicingConfig;
-        private static BusinessAccountModelListWSResponse _businessAccountModel;
+        [ThreadStatic] private static List<string> _publishOptionSets;
+        [ThreadStatic] private static TitlesWSResponse _titles;
+        [ThreadStatic] private static TradingConfigWSResponse _tradingConfig;
+        [ThreadStatic] private static CustomerAccConfigWSResponse _customerAccConfig;
+        [ThreadStatic] private static InvoicingConfigWSResponse _invoicingConfig;
+        [ThreadStatic] private static BusinessAccountModelListWSResponse _businessAccountModel;
 
-        private static OptionSetMetadata _billingCycleOS;
-        private static OptionSetMetadata _creditCategoryOS;
-        private static OptionSetMetadata _currencyCodeOS;
-        private static OptionSetMetadata _languageOS;
-        private static OptionSetMetadata _paymentMethodOS;
-        private static OptionSetMetadata _titlesOS;
-        private static OptionSetMetadata _countriesOS;
-        private static OptionSetMetadata _accountTypeOS;
+        [ThreadStatic] private static OptionSetMetadata _billingCycleOS;
+        [ThreadStatic] private static OptionSetMetadata _creditCategoryOS;
+        [ThreadStatic] private static OptionSetMetadata _currencyCodeOS;
+        [ThreadStatic] private static OptionSetMetadata _languageOS;
+        [ThreadStatic] private static OptionSetMetadata _paymentMethodOS;
+        [ThreadStatic] private static OptionSetMetadata _titlesOS;
+        [ThreadStatic] private static OptionSetMetadata _countriesOS;
+        [ThreadStatic] private static OptionSetMetadata _accountTypeOS;
 
-        private static ITracingService tracingService;
-        private static Cyvator.CrmConnector crmConn;
+        [ThreadStatic] private static ITracingService tracingService;
+        [ThreadStatic] private static Cyvator.CrmConnector crmConn;
 
         /// <summary>
         /// The label language code used for newly inserted options.
@@ -356,9 +357,8 @@ namespace EltaDex.CustomWorkflowActivity.Configs
                 throw new InvalidPluginExecutionException("EltadexSync.Execute(), CRM connection error. Message: " + e.Message.ToString());
             }
 
-            // Without this clear, list names from an earlier run in the same process would be
-            // published again.
-            _publishOptionSets.Clear();
+            // Made anew, so list names from an earlier run on this thread are not published again.
+            _publishOptionSets = new List<string>();
 
             // Get response from Eltadex
 
@@ -538,9 +538,10 @@ namespace EltaDex.CustomWorkflowActivity.Configs
             // Only execute bulk operation if contains something to update
             if (requestsMul.Requests.Count > 0)
             {
-                // ContinueOnError is on and the responses are not checked, so the list is marked
-                // for publishing even if some requests failed.
-                crmConn.Service.Execute(requestsMul);
+                // ContinueOnError is on, so every request is tried; the first failure in the
+                // responses then fails the step.
+                ExecuteMultipleResponse responses = (ExecuteMultipleResponse)crmConn.Service.Execute(requestsMul);
+                if (responses.IsFaulted) throw new InvalidPluginExecutionException("EltadexSync.UpdateOptionSet(), " + optionset.Name + " update failed: " + responses.Responses.First(r => r.Fault != null).Fault.Message);
 
                 _publishOptionSets.Add(optionset.Name);
             }

@@ -18,24 +18,24 @@ namespace Plugins.CustomFields
     public class CustomFieldsPreValidation : IPlugin
     {
         /// <summary>
-        /// The platform may reuse one plugin instance across calls, so these fields are reassigned
-        /// at the start of every Execute.
+        /// The platform may reuse one plugin instance across calls, even at the same time, so these
+        /// fields are static per thread and reassigned at the start of every Execute.
         /// </summary>
-        private IPluginExecutionContext context;
+        [ThreadStatic] private static IPluginExecutionContext context;
 
-        private IOrganizationServiceFactory factory;
+        [ThreadStatic] private static IOrganizationServiceFactory factory;
 
-        private IOrganizationService service;
+        [ThreadStatic] private static IOrganizationService service;
 
-        private ITracingService trace;
+        [ThreadStatic] private static ITracingService trace;
 
         #region Variables
 
         /// <summary>
-        /// Fallback label language used when no locale is found. Only the Create path refreshes it,
-        /// so the state-change and Delete paths always keep this value.
+        /// Label language of the fields created; 1033 when no language is found. Only the Create
+        /// path sets it, per thread like the fields above.
         /// </summary>
-        private int _languageCode = 1033;
+        [ThreadStatic] private static int _languageCode;
         /// <summary>
         /// Prefix added to every field this plugin creates or looks up. For example, a schema name
         /// "Region" becomes SchemaName "ocl_Region" and logical name "ocl_region".
@@ -73,9 +73,9 @@ namespace Plugins.CustomFields
 
                 if (_entity.Contains ("ocl_fieldtype"))
                 {
-                    // The option label is read in the user's language. These comparisons only
-                    // match when the label text is exactly "String", "Integer" or "Option Set". An
-                    // empty or other label creates nothing and raises no error.
+                    // The option label is read in English, whatever the user's language. These
+                    // comparisons only match when the label text is exactly "String", "Integer" or
+                    // "Option Set". An empty or other label creates nothing and raises no error.
                     var fieldType = RetrieveOptionSetText ("ocl_customfield", "ocl_fieldtype", _entity.GetAttributeValue<OptionSetValue> ("ocl_fieldtype").Value);
                     trace.Trace ("Field Type defined: " + fieldType);
                     if (fieldType == "String") createStringAttibute (_entity);
@@ -129,10 +129,10 @@ namespace Plugins.CustomFields
 
                         var cells = rows.SelectNodes ("./cell").Cast<XmlNode> ().FirstOrDefault ();
                         var control = cells.SelectNodes ("./control").Cast<XmlNode> ().FirstOrDefault ();
-                        // Only the first control of the first cell in each row is checked. The
-                        // match is against the lowercased logical name, which is how datafieldname
-                        // is stored.
-                        if (control.Attributes["datafieldname"] != null && control.Attributes["datafieldname"].Value == _solPrefix + e.GetAttributeValue<string> ("ocl_schemaname").ToLower ())
+                        // Only the first control of the first cell in each row is checked; a cell
+                        // without one, such as a spacer, is passed over. The match is against the
+                        // lowercased logical name, which is how datafieldname is stored.
+                        if (control != null && control.Attributes["datafieldname"] != null && control.Attributes["datafieldname"].Value == _solPrefix + e.GetAttributeValue<string> ("ocl_schemaname").ToLower ())
                         {
                             trace.Trace ("Found Control for the Attribute. Will remove");
                             rows.ParentNode.RemoveChild (rows);
@@ -291,7 +291,7 @@ namespace Plugins.CustomFields
 
                         var cells = rows.SelectNodes ("./cell").Cast<XmlNode> ().FirstOrDefault ();
                         var control = cells.SelectNodes ("./control").Cast<XmlNode> ().FirstOrDefault ();
-                        if (control.Attributes["datafieldname"] != null && control.Attributes["datafieldname"].Value == _solPrefix + _preEntity.GetAttributeValue<string> ("ocl_schemaname").ToLower ())
+                        if (control != null && control.Attributes["datafieldname"] != null && control.Attributes["datafieldname"].Value == _solPrefix + _preEntity.GetAttributeValue<string> ("ocl_schemaname").ToLower ())
                         {
                             trace.Trace ("Found Control for the Attribute. Will remove");
                             rows.ParentNode.RemoveChild (rows);
@@ -313,21 +313,22 @@ namespace Plugins.CustomFields
         }
 
         /// <summary>
-        /// Prefers the user's own locale from usersettings and falls back to the organization
-        /// locale. If neither is returned, the current value is kept.
+        /// Prefers the user's own interface language from usersettings and falls back to the
+        /// organization's base language. If neither is returned, 1033 is used.
         /// </summary>
         private void setLanguageCode (Guid userId)
         {
+            _languageCode = 1033;
             string Fetch = @"<fetch count='1' >
     <entity name='usersettings' >
-        <attribute name='localeid' alias='language' />
+        <attribute name='uilanguageid' alias='language' />
         <filter type='and' >
             <condition attribute='systemuserid' operator='eq' value='{0}' />
         </filter>
         <link-entity name='systemuser' from='systemuserid' to='systemuserid' link-type='inner' alias='user' >
             <attribute name='fullname' />
             <link-entity name='organization' from='organizationid' to='organizationid' alias='org'>
-                <attribute name='localeid' />
+                <attribute name='languagecode' />
             </link-entity>
         </link-entity>
     </entity>
@@ -339,7 +340,7 @@ namespace Plugins.CustomFields
                 // Both values are read as aliased values because they come through the fetch alias
                 // and the link-entity alias respectively.
                 if (ec.Entities[0].Attributes.Contains ("language")) _languageCode = (int)ec.Entities[0].GetAttributeValue<AliasedValue> ("language").Value;
-                else if (ec.Entities[0].Attributes.Contains ("org.localeid")) _languageCode = (int)ec.Entities[0].GetAttributeValue<AliasedValue> ("org.localeid").Value;
+                else if (ec.Entities[0].Attributes.Contains ("org.languagecode")) _languageCode = (int)ec.Entities[0].GetAttributeValue<AliasedValue> ("org.languagecode").Value;
             }
         }
 
@@ -425,8 +426,9 @@ namespace Plugins.CustomFields
                 RequiredLevel = new AttributeRequiredLevelManagedProperty (AttributeRequiredLevel.None),
                 Description = new Label (entity.Contains ("ocl_description") ? entity.GetAttributeValue<string> ("ocl_description") : "", _languageCode),
                 Format = new IntegerFormat? (IntegerFormat.None),
-                MaxValue = entity.GetAttributeValue<int> ("ocl_maxvalue"),
-                MinValue = entity.GetAttributeValue<int> ("ocl_minvalue")
+                // A blank bound stays null, so the platform's own limit applies.
+                MaxValue = entity.GetAttributeValue<int?> ("ocl_maxvalue"),
+                MinValue = entity.GetAttributeValue<int?> ("ocl_minvalue")
             };
             trace.Trace ("Attribute Properties Set");
 
@@ -569,9 +571,10 @@ namespace Plugins.CustomFields
         }
 
         /// <summary>
-        /// Returns the user-language label for one option value. Any failure, such as an unknown
-        /// attribute, a non-choice field, no matching value or no label in the user's language,
-        /// yields an empty string instead of an exception.
+        /// Returns the English (1033) label for one option value, else the user-language one, as
+        /// the callers compare it with English text and entity names. Any failure, such as an
+        /// unknown attribute, a non-choice field, no matching value or no label, yields an empty
+        /// string instead of an exception.
         /// </summary>
         private string RetrieveOptionSetText (string entityName, string optionSetName, int optionSetValue)
         {
@@ -594,7 +597,7 @@ namespace Plugins.CustomFields
 
                 var optionsetMetadata = retrievedPicklistAttributeMetadata.OptionSet.Options;
 
-                string value = optionsetMetadata.Where (x => x.Value == optionSetValue).Select (x => x.Label.UserLocalizedLabel.Label).FirstOrDefault ();
+                string value = optionsetMetadata.Where (x => x.Value == optionSetValue).Select (x => (x.Label.LocalizedLabels.FirstOrDefault (l => l.LanguageCode == 1033) ?? x.Label.UserLocalizedLabel).Label).FirstOrDefault ();
 
                 return value;
             }

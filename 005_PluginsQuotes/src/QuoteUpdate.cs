@@ -235,10 +235,9 @@ namespace Plugins.Quotes
             // Method of the request.
             request.Method = "POST";
             request.ContentType = "application/json";
-            // ContentLength counts characters, while the writer sends ASCII, one byte per
-            // character. Any non-ASCII character is written as '?', so the byte count still
-            // matches.
-            request.ContentLength = requestBody.Length;
+            // ContentLength counts the UTF-8 bytes that the writer sends, so accented text
+            // arrives intact.
+            request.ContentLength = Encoding.UTF8.GetByteCount(requestBody);
 
             string encoded = user + ":" + pass;
             // Basic auth is base64 of "user:pass" in ISO-8859-1, for example "a:b" becomes "YTpi".
@@ -247,7 +246,7 @@ namespace Plugins.Quotes
             request.Headers["Authorization"] = "Basic " + encoded;
 
             //WRITE
-            StreamWriter writer = new StreamWriter(request.GetRequestStream(), Encoding.ASCII);
+            StreamWriter writer = new StreamWriter(request.GetRequestStream(), new UTF8Encoding(false));
             writer.Write(requestBody);
             writer.Close();
 
@@ -321,11 +320,11 @@ namespace Plugins.Quotes
                 // Method of the request.
                 request.Method = "POST";
                 request.ContentType = "application/json";
-                request.ContentLength = requestBody.Length;
+                request.ContentLength = Encoding.UTF8.GetByteCount(requestBody);
                 request.Headers["Authorization"] = "Basic " + encoded;
 
                 //WRITE
-                StreamWriter writer = new StreamWriter(request.GetRequestStream(), Encoding.ASCII);
+                StreamWriter writer = new StreamWriter(request.GetRequestStream(), new UTF8Encoding(false));
                 writer.Write(requestBody);
                 writer.Close();
 
@@ -344,7 +343,7 @@ namespace Plugins.Quotes
                     }
                 }
             }
-            catch (InvalidPluginExecutionException ex)
+            catch (Exception ex)
             {
                 throw new InvalidPluginExecutionException("Fail service: " + ex.Message);
             }
@@ -356,11 +355,11 @@ namespace Plugins.Quotes
                 // Method of the request.
                 request.Method = "POST";
                 request.ContentType = "application/json";
-                request.ContentLength = requestBody1.Length;
+                request.ContentLength = Encoding.UTF8.GetByteCount(requestBody1);
                 request.Headers["Authorization"] = "Basic " + encoded;
 
                 //WRITE
-                StreamWriter writer = new StreamWriter(request.GetRequestStream(), Encoding.ASCII);
+                StreamWriter writer = new StreamWriter(request.GetRequestStream(), new UTF8Encoding(false));
                 writer.Write(requestBody1);
                 writer.Close();
 
@@ -380,7 +379,7 @@ namespace Plugins.Quotes
                     }
                 }
             }
-            catch (InvalidPluginExecutionException ex)
+            catch (Exception ex)
             {
                 throw new InvalidPluginExecutionException("Fail service: " + ex.Message);
             }
@@ -564,7 +563,7 @@ namespace Plugins.Quotes
             // Method of the request.
             request.Method = "POST";
             request.ContentType = "application/json";
-            request.ContentLength = requestBody.Length;
+            request.ContentLength = Encoding.UTF8.GetByteCount(requestBody);
 
             string encoded = user + ":" + pass;
             encoded = Convert.ToBase64String(Encoding.GetEncoding("ISO-8859-1").GetBytes(encoded));
@@ -572,7 +571,7 @@ namespace Plugins.Quotes
             request.Headers["Authorization"] = "Basic " + encoded;
 
             //WRITE
-            StreamWriter writer = new StreamWriter(request.GetRequestStream(), Encoding.ASCII);
+            StreamWriter writer = new StreamWriter(request.GetRequestStream(), new UTF8Encoding(false));
             writer.Write(requestBody);
             writer.Close();
 
@@ -588,7 +587,7 @@ namespace Plugins.Quotes
                     }
                 }
             }
-            catch (InvalidPluginExecutionException ex)
+            catch (Exception ex)
             {
                 throw new InvalidPluginExecutionException("Fail service: " + ex.Message);
             }
@@ -613,7 +612,7 @@ namespace Plugins.Quotes
             // Method of the request.
             request.Method = "POST";
             request.ContentType = "application/json";
-            request.ContentLength = data.Length;
+            request.ContentLength = Encoding.UTF8.GetByteCount(data);
 
             string encoded = user + ":" + pass;
             encoded = Convert.ToBase64String(Encoding.GetEncoding("ISO-8859-1").GetBytes(encoded));
@@ -621,7 +620,7 @@ namespace Plugins.Quotes
             request.Headers["Authorization"] = "Basic " + encoded;
 
             //WRITE
-            StreamWriter writer = new StreamWriter(request.GetRequestStream(), Encoding.ASCII);
+            StreamWriter writer = new StreamWriter(request.GetRequestStream(), new UTF8Encoding(false));
             writer.Write(data);
             writer.Close();
 
@@ -637,7 +636,7 @@ namespace Plugins.Quotes
                     }
                 }
             }
-            catch (InvalidPluginExecutionException ex)
+            catch (Exception ex)
             {
                 throw new InvalidPluginExecutionException("Fail service: " + ex.Message);
             }

@@ -8,7 +8,7 @@ namespace OpencelPlugins.Eltadex_Account
     {
         string em;
         int en;
-        int eo;
+        double eo;
         Entityreferencevalue4 ep;
         int eq;
         Mapvalue2 er;
@@ -45,10 +45,9 @@ namespace OpencelPlugins.Eltadex_Account
             }
         }
         /// <summary>
-        /// Declared int despite the name, so a fractional value cannot be stored here without
-        /// losing its decimal part.
+        /// A double, so a fractional value keeps its decimal part.
         /// </summary>
-        public int doubleValue
+        public double doubleValue
         {
             get
             {
@@ -223,7 +222,7 @@ namespace OpencelPlugins.Eltadex_Account
     public class Value2
     {
         int fb;
-        int fc;
+        double fc;
         Entityreferencevalue5 fd;
         int fe;
         string ff;
@@ -238,7 +237,7 @@ namespace OpencelPlugins.Eltadex_Account
                 this.fb = value;
             }
         }
-        public int doubleValue
+        public double doubleValue
         {
             get
             {

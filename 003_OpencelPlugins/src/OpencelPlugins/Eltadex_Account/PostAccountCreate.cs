@@ -49,8 +49,8 @@ namespace OpencelPlugins.Eltadex_Account
 
                         //Get Values
                         tracing.Trace("Get values from postImage / conf");                        
-                        int billingCycleValue = postImage.GetAttributeValue<OptionSetValue>("ocl_billingcycle").Value;
-                        string paymentMethodValue = postImage.FormattedValues["ocl_billingcycle"];
+                        int? billingCycleValue = postImage.GetAttributeValue<OptionSetValue>("ocl_billingcycle")?.Value;
+                        string paymentMethodValue = postImage.Contains("ocl_billingcycle") ? postImage.FormattedValues["ocl_billingcycle"] : conf.DefaultBillingCycle;
                         string acntType = "";
                         string asType = "";                        
                         string asCurrency = "";
@@ -83,28 +83,28 @@ namespace OpencelPlugins.Eltadex_Account
                                             ""crmAccountType"" : """ + acntType + @""",
                                             ""crmParentCode"" : """ + parentCode + @""",
 	                                        ""code"" : """ + postImage.GetAttributeValue<Guid>("accountid") + @""",
-	                                        ""description"" : """ + postImage.GetAttributeValue<string>("name") + @""",
+	                                        ""description"" : """ + JsonEscape(postImage.GetAttributeValue<string>("name")) + @""",
 	                                        ""name"" : 
                                                    {		                                            
-		                                            ""lastName"" : """ + postImage.GetAttributeValue<string>("name") + @"""
+		                                            ""lastName"" : """ + JsonEscape(postImage.GetAttributeValue<string>("name")) + @"""
 	                                            },
 	                                        ""address"" : 
                                                     {
-                                                    ""address1"" : """ + postImage.GetAttributeValue<string>("address1_line1") + @""",
-                                                    ""zipCode"" : """ + postImage.GetAttributeValue<string>("address1_postalcode") + @""",
-                                                    ""city"" : """ + postImage.GetAttributeValue<string>("address1_city") + @""",
-                                                    ""state"" : """ + postImage.GetAttributeValue<string>("address1_stateorprovince") + @""",
+                                                    ""address1"" : """ + JsonEscape(postImage.GetAttributeValue<string>("address1_line1")) + @""",
+                                                    ""zipCode"" : """ + JsonEscape(postImage.GetAttributeValue<string>("address1_postalcode")) + @""",
+                                                    ""city"" : """ + JsonEscape(postImage.GetAttributeValue<string>("address1_city")) + @""",
+                                                    ""state"" : """ + JsonEscape(postImage.GetAttributeValue<string>("address1_stateorprovince")) + @""",
 		                                            ""country"" : """ + asCountry + @"""
 	                                                },
 	                                        ""contactInformation"" : 
                                                     {
-		                                            ""email"" : """ + postImage.GetAttributeValue<string>("emailaddress1") + @""",
-		                                            ""phone"" : """ + postImage.GetAttributeValue<string>("telephone1") + @""",
-		                                            ""fax"" : """ + postImage.GetAttributeValue<string>("fax") + @"""
+		                                            ""email"" : """ + JsonEscape(postImage.GetAttributeValue<string>("emailaddress1")) + @""",
+		                                            ""phone"" : """ + JsonEscape(postImage.GetAttributeValue<string>("telephone1")) + @""",
+		                                            ""fax"" : """ + JsonEscape(postImage.GetAttributeValue<string>("fax")) + @"""
 	                                                },
 	                                        ""language"" : """ + asLanguage + @""",
 	                                        ""paymentMethod"" : """ + asPaymentMethod.ToUpper().Replace(" ","") + @""",
-	                                        ""customerCategory"" : """ + postImage.FormattedValues["ocl_customercategory"] + @""",
+	                                        ""customerCategory"" : """ + (postImage.Contains("ocl_customercategory") ? postImage.FormattedValues["ocl_customercategory"] : "") + @""",
 	                                        ""customerBrand"" : ""Default"",
 	                                        ""currency"" : """ + asCurrency + @""",
 	                                        ""creditCategory"" : """ + asCreditCategory + @""",
@@ -129,8 +129,8 @@ namespace OpencelPlugins.Eltadex_Account
                         authInfo = Convert.ToBase64String(Encoding.GetEncoding("ISO-8859-1").GetBytes(authInfo));
                         httpWebRequest.Headers["Authorization"] = "Basic " + authInfo;
 
-                        httpWebRequest.ContentLength = JSONData.Length;
-                        StreamWriter requestWriter = new StreamWriter(httpWebRequest.GetRequestStream(), System.Text.Encoding.ASCII);
+                        httpWebRequest.ContentLength = Encoding.UTF8.GetByteCount(JSONData);
+                        StreamWriter requestWriter = new StreamWriter(httpWebRequest.GetRequestStream(), new UTF8Encoding(false));
                         requestWriter.Write(JSONData);
                         requestWriter.Close();
 
@@ -166,6 +166,21 @@ namespace OpencelPlugins.Eltadex_Account
                 throw new InvalidPluginExecutionException("An error as occured creating the request to the Eltadex webservice." + ex);
             }
 
+        }
+
+        private static string JsonEscape(string value)
+        {
+            StringBuilder sb = new StringBuilder();
+            foreach (char c in value ?? "")
+            {
+                if (c == '"' || c == '\\')
+                    sb.Append('\\').Append(c);
+                else if (c < ' ')
+                    sb.AppendFormat("\\u{0:x4}", (int)c);
+                else
+                    sb.Append(c);
+            }
+            return sb.ToString();
         }
     }
 }

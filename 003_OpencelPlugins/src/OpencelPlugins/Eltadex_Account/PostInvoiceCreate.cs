@@ -177,11 +177,10 @@ namespace OpencelPlugins.Eltadex_Account
             // credentials become substitutes and authentication fails.
             authInfo = Convert.ToBase64String(Encoding.GetEncoding("ISO-8859-1").GetBytes(authInfo));
             req.Headers["Authorization"] = "Basic " + authInfo;
-            // ContentLength counts characters; the body is written as ASCII, one byte per
-            // character, so the two agree. Non-ASCII characters in the name become '?'.
-            req.ContentLength = content.Length;
+            // ContentLength counts the UTF-8 bytes written below, so accented names arrive intact.
+            req.ContentLength = Encoding.UTF8.GetByteCount(content);
 
-            StreamWriter requestWriter = new StreamWriter(req.GetRequestStream(), System.Text.Encoding.ASCII);
+            StreamWriter requestWriter = new StreamWriter(req.GetRequestStream(), new UTF8Encoding(false));
             requestWriter.Write(content);
             requestWriter.Close();
 

@@ -175,10 +175,9 @@ namespace OpencelPlugins.Eltadex_Account
         private string _code;
         private int _dateValue;
         /// <summary>
-        /// doubleValue is an int, so it holds only whole numbers. Assigning 2.5 needs an explicit
-        /// cast that truncates it to 2, and the fraction is lost.
+        /// doubleValue is a double, so a fraction such as 2.5 is kept.
         /// </summary>
-        private int _doubleValue;
+        private double _doubleValue;
         private Entityreferencevalue _entityReferenceValue;
         private int _longValue;
         private Mapvalue _mapValue;
@@ -198,7 +197,7 @@ namespace OpencelPlugins.Eltadex_Account
         private int _valuePeriodStartDate;
         public string code { get => _code; set => _code = value; }
         public int dateValue { get => _dateValue; set => _dateValue = value; }
-        public int doubleValue { get => _doubleValue; set => _doubleValue = value; }
+        public double doubleValue { get => _doubleValue; set => _doubleValue = value; }
         public Entityreferencevalue entityReferenceValue { get => _entityReferenceValue; set => _entityReferenceValue = value; }
         public int longValue { get => _longValue; set => _longValue = value; }
         public Mapvalue mapValue { get => _mapValue; set => _mapValue = value; }
@@ -229,18 +228,18 @@ namespace OpencelPlugins.Eltadex_Account
     }
 
     /// <summary>
-    /// One element of a multi-valued custom field. The same int rules apply: an unset value is 0,
-    /// and doubleValue cannot hold fractions.
+    /// One element of a multi-valued custom field. The same rules apply: an unset value is 0,
+    /// and doubleValue keeps fractions.
     /// </summary>
     public class Value
     {
         private int _dateValue;
-        private int _doubleValue;
+        private double _doubleValue;
         private Entityreferencevalue1 _entityReferenceValue;
         private int _longValue;
         private string _stringValue;
         public int dateValue { get => _dateValue; set => _dateValue = value; }
-        public int doubleValue { get => _doubleValue; set => _doubleValue = value; }
+        public double doubleValue { get => _doubleValue; set => _doubleValue = value; }
         public Entityreferencevalue1 entityReferenceValue { get => _entityReferenceValue; set => _entityReferenceValue = value; }
         public int longValue { get => _longValue; set => _longValue = value; }
         public string stringValue { get => _stringValue; set => _stringValue = value; }
@@ -270,7 +269,7 @@ namespace OpencelPlugins.Eltadex_Account
     {
         private string _code;
         private int _dateValue;
-        private int _doubleValue;
+        private double _doubleValue;
         private Entityreferencevalue2 _entityReferenceValue;
         private int _longValue;
         private Mapvalue1 _mapValue;
@@ -283,9 +282,9 @@ namespace OpencelPlugins.Eltadex_Account
         public string code { get => _code; set => _code = value; }
         public int dateValue { get => _dateValue; set => _dateValue = value; }
         /// <summary>
-        /// Whole numbers only, as in Cfmaptoadd.doubleValue.
+        /// Keeps fractions, as Cfmaptoadd.doubleValue does.
         /// </summary>
-        public int doubleValue { get => _doubleValue; set => _doubleValue = value; }
+        public double doubleValue { get => _doubleValue; set => _doubleValue = value; }
         public Entityreferencevalue2 entityReferenceValue { get => _entityReferenceValue; set => _entityReferenceValue = value; }
         public int longValue { get => _longValue; set => _longValue = value; }
         public Mapvalue1 mapValue { get => _mapValue; set => _mapValue = value; }
@@ -320,12 +319,12 @@ namespace OpencelPlugins.Eltadex_Account
     public class Value1
     {
         private int _dateValue;
-        private int _doubleValue;
+        private double _doubleValue;
         private Entityreferencevalue3 _entityReferenceValue;
         private int _longValue;
         private string _stringValue;
         public int dateValue { get => _dateValue; set => _dateValue = value; }
-        public int doubleValue { get => _doubleValue; set => _doubleValue = value; }
+        public double doubleValue { get => _doubleValue; set => _doubleValue = value; }
         public Entityreferencevalue3 entityReferenceValue { get => _entityReferenceValue; set => _entityReferenceValue = value; }
         public int longValue { get => _longValue; set => _longValue = value; }
         public string stringValue { get => _stringValue; set => _stringValue = value; }

@@ -64,8 +64,9 @@ namespace EltaDex.CustomWorkflowActivity.Accs
             //Getting inputs
             Guid accountId = this.Account.Get(executionContext).Id;
             DateTime accTerminationDate = this.TermDate.Get(executionContext);
-            // A null reason makes ToUpper below throw before any request is sent.
+            // A missing reason stops the step before any request is sent.
             String terminationReason = this.TermReason.Get(executionContext);
+            if (terminationReason == null) throw new InvalidPluginExecutionException("TerminateAccount.Execute(), TermReason is missing.");
             
 
             //building the request
@@ -82,9 +83,8 @@ namespace EltaDex.CustomWorkflowActivity.Accs
             WebRequest request = WebRequest.Create(uriResponse);
             request.Method = "POST";
             request.ContentType = "application/json";
-            // Length counts characters; it matches the bytes written only because the body is
-            // written as ASCII, where each character is one byte.
-            request.ContentLength = postRequest.Length;
+            // Length counts the UTF-8 bytes written below, so accented reasons arrive intact.
+            request.ContentLength = Encoding.UTF8.GetByteCount(postRequest);
             //Authentification
             String authStr = opCellUser + ":" + opCellPassword;
             // Example: user "a" and password "b" give "a:b", sent as "Basic YTpi".
@@ -92,7 +92,7 @@ namespace EltaDex.CustomWorkflowActivity.Accs
             request.Headers["Authorization"] = "Basic " + authStr;
 
             //The request command
-            StreamWriter stOut = new StreamWriter(request.GetRequestStream(), Encoding.ASCII);
+            StreamWriter stOut = new StreamWriter(request.GetRequestStream(), new UTF8Encoding(false));
             stOut.Write(postRequest);
             stOut.Close();
 
@@ -140,10 +140,11 @@ namespace EltaDex.CustomWorkflowActivity.Accs
                     foreach(Entity subs in subscriptions.Entities)
                     {
                         // Requests are sent in batches of 500 before the next one is added; for
-                        // 1,200 subscriptions that is 500, 500, then 200.
+                        // 1,200 subscriptions that is 500, 500, then 200. A batch stops at its
+                        // first failed update, and that failure fails the step.
                         if (requestWithResults.Requests.Count >= 500)
                         { 
-                            crmConn.Service.Execute(requestWithResults);
+                            ThrowOnFault((ExecuteMultipleResponse)crmConn.Service.Execute(requestWithResults));
                             requestWithResults.Requests = new OrganizationRequestCollection();
                         }
                         UpdateRequest updRequest = new UpdateRequest();
@@ -162,7 +163,7 @@ namespace EltaDex.CustomWorkflowActivity.Accs
                     // Skips the call when the account has no subscriptions or the last batch was
                     // just sent.
                     if(requestWithResults.Requests.Any())
-                        crmConn.Service.Execute(requestWithResults);
+                        ThrowOnFault((ExecuteMultipleResponse)crmConn.Service.Execute(requestWithResults));
                 }
             }
             catch(InvalidPluginExecutionException ex)
@@ -171,6 +172,12 @@ namespace EltaDex.CustomWorkflowActivity.Accs
                 // errors pass through unchanged.
                 throw new InvalidPluginExecutionException("Fail service: " + ex.Message);
             }
+        }
+
+        private static void ThrowOnFault(ExecuteMultipleResponse response)
+        {
+            if (response.IsFaulted)
+                throw new InvalidPluginExecutionException("TerminateAccount.Execute(), subscription update failed: " + response.Responses.First(r => r.Fault != null).Fault.Message);
         }
 
         private static string JsonEscape(string value)
