@@ -57,11 +57,14 @@ namespace Tests
         {
             Action run = other;
             other = null;
-            Exception error = null;
-            var thread = new Thread(() => { try { run?.Invoke(); } catch (Exception e) { error = e; } });
-            thread.Start();
-            thread.Join();
-            if (error != null) throw error;
+            if (run != null)
+            {
+                Exception error = null;
+                var thread = new Thread(() => { try { run(); } catch (Exception e) { error = e; } });
+                thread.Start();
+                thread.Join();
+                if (error != null) throw error;
+            }
             return inner.Execute(request);
         }
 
