@@ -6,27 +6,27 @@ namespace OpencelPlugins.Eltadex_Account
     /// </summary>
     public class Customfield
     {
-        string em;
-        int en;
-        double eo;
-        Entityreferencevalue4 ep;
-        int eq;
-        Mapvalue2 er;
-        string es;
-        Value2[] et;
-        int eu;
-        int ev;
-        int ew;
-        int ex;
+        string _code;
+        int _dateValue;
+        double _doubleValue;
+        Entityreferencevalue4 _entityReferenceValue;
+        int _longValue;
+        Mapvalue2 _mapValue;
+        string _stringValue;
+        Value2[] _value;
+        int _valueDate;
+        int _valuePeriodEndDate;
+        int _valuePeriodPriority;
+        int _valuePeriodStartDate;
         public string code
         {
             get
             {
-                return this.em;
+                return this._code;
             }
             set
             {
-                this.em = value;
+                this._code = value;
             }
         }
         /// <summary>
@@ -37,11 +37,11 @@ namespace OpencelPlugins.Eltadex_Account
         {
             get
             {
-                return this.en;
+                return this._dateValue;
             }
             set
             {
-                this.en = value;
+                this._dateValue = value;
             }
         }
         /// <summary>
@@ -51,33 +51,33 @@ namespace OpencelPlugins.Eltadex_Account
         {
             get
             {
-                return this.eo;
+                return this._doubleValue;
             }
             set
             {
-                this.eo = value;
+                this._doubleValue = value;
             }
         }
         public Entityreferencevalue4 entityReferenceValue
         {
             get
             {
-                return this.ep;
+                return this._entityReferenceValue;
             }
             set
             {
-                this.ep = value;
+                this._entityReferenceValue = value;
             }
         }
         public int longValue
         {
             get
             {
-                return this.eq;
+                return this._longValue;
             }
             set
             {
-                this.eq = value;
+                this._longValue = value;
             }
         }
         /// <summary>
@@ -88,22 +88,22 @@ namespace OpencelPlugins.Eltadex_Account
         {
             get
             {
-                return this.er;
+                return this._mapValue;
             }
             set
             {
-                this.er = value;
+                this._mapValue = value;
             }
         }
         public string stringValue
         {
             get
             {
-                return this.es;
+                return this._stringValue;
             }
             set
             {
-                this.es = value;
+                this._stringValue = value;
             }
         }
         /// <summary>
@@ -114,33 +114,33 @@ namespace OpencelPlugins.Eltadex_Account
         {
             get
             {
-                return this.et;
+                return this._value;
             }
             set
             {
-                this.et = value;
+                this._value = value;
             }
         }
         public int valueDate
         {
             get
             {
-                return this.eu;
+                return this._valueDate;
             }
             set
             {
-                this.eu = value;
+                this._valueDate = value;
             }
         }
         public int valuePeriodEndDate
         {
             get
             {
-                return this.ev;
+                return this._valuePeriodEndDate;
             }
             set
             {
-                this.ev = value;
+                this._valuePeriodEndDate = value;
             }
         }
         /// <summary>
@@ -151,22 +151,22 @@ namespace OpencelPlugins.Eltadex_Account
         {
             get
             {
-                return this.ew;
+                return this._valuePeriodPriority;
             }
             set
             {
-                this.ew = value;
+                this._valuePeriodPriority = value;
             }
         }
         public int valuePeriodStartDate
         {
             get
             {
-                return this.ex;
+                return this._valuePeriodStartDate;
             }
             set
             {
-                this.ex = value;
+                this._valuePeriodStartDate = value;
             }
         }
     }
@@ -175,40 +175,40 @@ namespace OpencelPlugins.Eltadex_Account
     /// </summary>
     public class Entityreferencevalue4
     {
-        string ey;
-        string ez;
-        string fa;
+        string _classname;
+        string _classnameCode;
+        string _code;
         public string classname
         {
             get
             {
-                return this.ey;
+                return this._classname;
             }
             set
             {
-                this.ey = value;
+                this._classname = value;
             }
         }
         public string classnameCode
         {
             get
             {
-                return this.ez;
+                return this._classnameCode;
             }
             set
             {
-                this.ez = value;
+                this._classnameCode = value;
             }
         }
         public string code
         {
             get
             {
-                return this.fa;
+                return this._code;
             }
             set
             {
-                this.fa = value;
+                this._code = value;
             }
         }
     }
@@ -221,64 +221,64 @@ namespace OpencelPlugins.Eltadex_Account
     /// </summary>
     public class Value2
     {
-        int fb;
-        double fc;
-        Entityreferencevalue5 fd;
-        int fe;
-        string ff;
+        int _dateValue;
+        double _doubleValue;
+        Entityreferencevalue5 _entityReferenceValue;
+        int _longValue;
+        string _stringValue;
         public int dateValue
         {
             get
             {
-                return this.fb;
+                return this._dateValue;
             }
             set
             {
-                this.fb = value;
+                this._dateValue = value;
             }
         }
         public double doubleValue
         {
             get
             {
-                return this.fc;
+                return this._doubleValue;
             }
             set
             {
-                this.fc = value;
+                this._doubleValue = value;
             }
         }
         public Entityreferencevalue5 entityReferenceValue
         {
             get
             {
-                return this.fd;
+                return this._entityReferenceValue;
             }
             set
             {
-                this.fd = value;
+                this._entityReferenceValue = value;
             }
         }
         public int longValue
         {
             get
             {
-                return this.fe;
+                return this._longValue;
             }
             set
             {
-                this.fe = value;
+                this._longValue = value;
             }
         }
         public string stringValue
         {
             get
             {
-                return this.ff;
+                return this._stringValue;
             }
             set
             {
-                this.ff = value;
+                this._stringValue = value;
             }
         }
     }
@@ -287,40 +287,40 @@ namespace OpencelPlugins.Eltadex_Account
     /// </summary>
     public class Entityreferencevalue5
     {
-        string fg;
-        string fh;
-        string fi;
+        string _classname;
+        string _classnameCode;
+        string _code;
         public string classname
         {
             get
             {
-                return this.fg;
+                return this._classname;
             }
             set
             {
-                this.fg = value;
+                this._classname = value;
             }
         }
         public string classnameCode
         {
             get
             {
-                return this.fh;
+                return this._classnameCode;
             }
             set
             {
-                this.fh = value;
+                this._classnameCode = value;
             }
         }
         public string code
         {
             get
             {
-                return this.fi;
+                return this._code;
             }
             set
             {
-                this.fi = value;
+                this._code = value;
             }
         }
     }
@@ -329,40 +329,40 @@ namespace OpencelPlugins.Eltadex_Account
     /// </summary>
     public class Name
     {
-        string fj;
-        string fk;
-        string fl;
+        string _firstName;
+        string _lastName;
+        string _title;
         public string firstName
         {
             get
             {
-                return this.fj;
+                return this._firstName;
             }
             set
             {
-                this.fj = value;
+                this._firstName = value;
             }
         }
         public string lastName
         {
             get
             {
-                return this.fk;
+                return this._lastName;
             }
             set
             {
-                this.fk = value;
+                this._lastName = value;
             }
         }
         public string title
         {
             get
             {
-                return this.fl;
+                return this._title;
             }
             set
             {
-                this.fl = value;
+                this._title = value;
             }
         }
     }
