@@ -79,7 +79,7 @@ namespace OpencelPlugins.Eltadex_Account
             Configurations conf = new Configurations();
 
             //Gets the Eltadex configurations 
-            string fetchOCpnf = @"<fetch version='1.0' output-format='xml-platform' mapping='logical' distinct='false' no-lock='true'>
+            string fetchConfig = @"<fetch version='1.0' output-format='xml-platform' mapping='logical' distinct='false' no-lock='true'>
                               <entity name='ocl_eltadex'>
                                 <attribute name='ocl_eltadexid' />
                                 <attribute name='ocl_url' />
@@ -99,7 +99,7 @@ namespace OpencelPlugins.Eltadex_Account
             //Get Default EltaDex Configurations
             try
             {
-                Entity ocConf = (service.RetrieveMultiple(new FetchExpression(fetchOCpnf)).Entities.FirstOrDefault());
+                Entity ocConf = (service.RetrieveMultiple(new FetchExpression(fetchConfig)).Entities.FirstOrDefault());
 
                 //Sets configurations
                 if (ocConf != null)

@@ -49,12 +49,10 @@ namespace OpencelPlugins.Eltadex_Account
 
                         //Get Values
                         tracing.Trace("Get values from postImage / conf");                        
-                        int? billingCycleValue = postImage.GetAttributeValue<OptionSetValue>("ocl_billingcycle")?.Value;
-                        string paymentMethodValue = postImage.Contains("ocl_billingcycle") ? postImage.FormattedValues["ocl_billingcycle"] : conf.DefaultBillingCycle;
+                        string asBillingCycle = postImage.Contains("ocl_billingcycle") ? postImage.FormattedValues["ocl_billingcycle"] : conf.DefaultBillingCycle;
                         string acntType = "";
                         string asType = "";                        
-                        string asCurrency = "";
-                        asCurrency = conf.Currency;                        
+                        string asCurrency = conf.Currency;                        
                         if (postImage.Contains("ocl_accounttype")) asType = postImage.FormattedValues["ocl_accounttype"]; else asType = conf.AccType;
                         var sbAsType = asType.Replace('-', '_');
                         sbAsType.Split(' ').ToList().ForEach(i => acntType += i[0]);
@@ -108,12 +106,12 @@ namespace OpencelPlugins.Eltadex_Account
 	                                        ""customerBrand"" : ""Default"",
 	                                        ""currency"" : """ + asCurrency + @""",
 	                                        ""creditCategory"" : """ + asCreditCategory + @""",
-	                                        ""billingCycle"" : """ + paymentMethodValue + @""",
+	                                        ""billingCycle"" : """ + asBillingCycle + @""",
 	                                        ""country"" : """ + asCountry + @""",
 	                                        ""electronicBilling"" : ""true""
                                         }";
 
-                        tracing.Trace((string)JSONData);
+                        tracing.Trace(JSONData);
 
                         /////Send request
                         tracing.Trace("Request");

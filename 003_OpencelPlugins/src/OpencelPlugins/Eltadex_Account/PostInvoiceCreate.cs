@@ -68,19 +68,19 @@ namespace OpencelPlugins.Eltadex_Account
                 if (context.InputParameters.Contains("Target") && context.InputParameters["Target"] is Entity)
                 {
                     tracing.Trace("Get Context Entity");
-                    Entity incident = (Entity)context.InputParameters["Target"];
-                    if (incident.LogicalName == "invoice")
+                    Entity invoice = (Entity)context.InputParameters["Target"];
+                    if (invoice.LogicalName == "invoice")
                     {
                         if (context.MessageName.ToUpper() == "CREATE")
                         {
                             tracing.Trace("Get PostImage");
                             // Throws if the step is registered without a post image under this
                             // alias; the catch below then rewraps the failure.
-                            Entity invoiceStage = context.PostEntityImages[postImageAlias];
+                            Entity postImage = context.PostEntityImages[postImageAlias];
 
                             // The invoice name is sent as the raw request body and is the key the
                             // billing service uses to find the invoice.
-                            var name = invoiceStage.GetAttributeValue<string>("name");
+                            var name = postImage.GetAttributeValue<string>("name");
                             
                             tracing.Trace("Request");
                             int iCount = 0;
@@ -88,48 +88,48 @@ namespace OpencelPlugins.Eltadex_Account
                             //Get the XML
                             WebResponse response = RequestAPI(service, "POST", "api/rest/invoice/getXMLInvoice",
                                 "application/json", name);
-                            String getResponse = new StreamReader(response.GetResponseStream()).ReadToEnd();
+                            String responseString = new StreamReader(response.GetResponseStream()).ReadToEnd();
 
                             // The first call plus at most five more, six attempts in all. The loop
                             // goes straight on without waiting, and if none succeeds it still
                             // moves on to the PDF request.
-                            while (iCount < 5 && !getResponse.Contains("\"status\":\"SUCCESS\""))
+                            while (iCount < 5 && !responseString.Contains("\"status\":\"SUCCESS\""))
                             {
                                 response = RequestAPI(service, "POST", "api/rest/invoice/getXMLInvoice",
                                     "application/json", name);
-                                getResponse = new StreamReader(response.GetResponseStream()).ReadToEnd();
+                                responseString = new StreamReader(response.GetResponseStream()).ReadToEnd();
                                 iCount++;
                             }
 
                             //Get the PDF
                             response = RequestAPI(service, "POST", "api/rest/invoice/getPdfInvoice",
                                 "application/json", name);
-                            getResponse = new StreamReader(response.GetResponseStream()).ReadToEnd();
+                            responseString = new StreamReader(response.GetResponseStream()).ReadToEnd();
 
                             // A PDF response without a success status is skipped silently and no
                             // note is created.
-                            if (getResponse.Contains("\"status\":\"SUCCESS\""))
+                            if (responseString.Contains("\"status\":\"SUCCESS\""))
                             {
-                                Entity record1 = new Entity("annotation");
+                                Entity annotation = new Entity("annotation");
 
-                                record1["objectid"] = new EntityReference("invoice",
-                                    invoiceStage.GetAttributeValue<Guid>("invoiceid"));
+                                annotation["objectid"] = new EntityReference("invoice",
+                                    postImage.GetAttributeValue<Guid>("invoiceid"));
 
-                                record1["filename"] = invoiceStage.GetAttributeValue<string>("name") + "_PDF.pdf";
-                                record1["mimetype"] = "application/pdf";
+                                annotation["filename"] = postImage.GetAttributeValue<string>("name") + "_PDF.pdf";
+                                annotation["mimetype"] = "application/pdf";
                                 // Takes everything from the pdfContent key up to the last quote in
                                 // the body. This depends on pdfContent being the final string
                                 // value in the response; for example, with {"pdfContent":"QUJD"}
                                 // the result is QUJD.
-                                record1["documentbody"] = getResponse
-                                    .Substring(getResponse.IndexOf("\"pdfContent\":\""),
-                                        (getResponse.LastIndexOf("\"") - getResponse.IndexOf("\"pdfContent\":\"")))
+                                annotation["documentbody"] = responseString
+                                    .Substring(responseString.IndexOf("\"pdfContent\":\""),
+                                        (responseString.LastIndexOf("\"") - responseString.IndexOf("\"pdfContent\":\"")))
                                     .Replace("\"pdfContent\":\"", "");
-                                record1["notetext"] = "Invoice PDF";
+                                annotation["notetext"] = "Invoice PDF";
 
                                 // Creating the note inside the plugin makes it part of the create
                                 // transaction, so a failure here rolls back the invoice as well.
-                                Guid _annotationId = service.Create(record1);
+                                service.Create(annotation);
                             }
                         }
                     }
