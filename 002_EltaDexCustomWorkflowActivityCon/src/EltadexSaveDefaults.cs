@@ -38,7 +38,7 @@ namespace EltaDex.CustomWorkflowActivity.Configs
 
                 // Only the inner message is kept; the original exception and its stack trace are
                 // not carried over.
-                throw new InvalidPluginExecutionException("EltadexSaveDefaults.Execute(), CRM connection error. Message: " + e.Message.ToString());
+                throw new InvalidPluginExecutionException("EltadexSaveDefaults.Execute(), CRM connection error. Message: " + e.Message);
             }
 
 
@@ -101,9 +101,9 @@ namespace EltaDex.CustomWorkflowActivity.Configs
                 RetrieveAsIfPublished = true
             };
 
-            RetrieveAttributeResponse retrieveRAttState = (RetrieveAttributeResponse)crmConn.Service.Execute(retrieveAttributeRequest);
+            RetrieveAttributeResponse retrieveAttributeResponse = (RetrieveAttributeResponse)crmConn.Service.Execute(retrieveAttributeRequest);
 
-            return retrieveRAttState.AttributeMetadata;
+            return retrieveAttributeResponse.AttributeMetadata;
         }
                 
         /// <summary>

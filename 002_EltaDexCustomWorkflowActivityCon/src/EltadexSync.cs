@@ -354,7 +354,7 @@ namespace EltaDex.CustomWorkflowActivity.Configs
             }
             catch (Exception e)
             {
-                throw new InvalidPluginExecutionException("EltadexSync.Execute(), CRM connection error. Message: " + e.Message.ToString());
+                throw new InvalidPluginExecutionException("EltadexSync.Execute(), CRM connection error. Message: " + e.Message);
             }
 
             // Made anew, so list names from an earlier run on this thread are not published again.
@@ -414,7 +414,7 @@ namespace EltaDex.CustomWorkflowActivity.Configs
                 if (_customerAccConfig.paymentMethods != null)
                 {
                     // Payment methods arrive as plain strings, not as objects with a code.
-                    List<string> paymentMethodsEltaDex = _customerAccConfig.paymentMethods.Select(ma => ma).ToList();
+                    List<string> paymentMethodsEltaDex = _customerAccConfig.paymentMethods.ToList();
                     UpdateOptionSet(_paymentMethodOS, paymentMethodsEltaDex);
                 }
 
@@ -511,7 +511,7 @@ namespace EltaDex.CustomWorkflowActivity.Configs
                     DeleteOptionValueRequest delReq = new DeleteOptionValueRequest
                     {
                         OptionSetName = optionset.Name,
-                        Value = crmOptions.Where(ma => ma.Label.UserLocalizedLabel.Label == label).Select(ma => ma).First().Value.Value
+                        Value = crmOptions.Where(ma => ma.Label.UserLocalizedLabel.Label == label).First().Value.Value
                     };
 
                     requestsMul.Requests.Add(delReq);
@@ -555,11 +555,10 @@ namespace EltaDex.CustomWorkflowActivity.Configs
         {
             Accs.Helper.Configurations configApp = Accs.Helper.Configurations.GetEltaDexConfigurations(crmConn);
 
-            string userPw = configApp.User;
-            string userPass = configApp.Password;
-            string urlProvider = configApp.Provider;
+            string user = configApp.User;
+            string password = configApp.Password;
             string fullUrl = configApp.Url + serviceUrl;
-            string response = CallRestMethod(fullUrl, userPw, userPass, null, tracingService);
+            string response = CallRestMethod(fullUrl, user, password, null, tracingService);
 
             byte[] byteArray = Encoding.UTF8.GetBytes(response);
             MemoryStream stream = new MemoryStream(byteArray);

@@ -50,7 +50,7 @@ namespace EltaDex.CustomWorkflowActivity.Accs
             }
             catch (Exception ec)
             {
-                throw new InvalidPluginExecutionException("TerminateAccount.Execute(), CRM connection error. Message: " + ec.Message.ToString());
+                throw new InvalidPluginExecutionException("TerminateAccount.Execute(), CRM connection error. Message: " + ec.Message);
             }
 
             // With no configuration record, Url, User and Provider are null and the Uri built
@@ -79,8 +79,8 @@ namespace EltaDex.CustomWorkflowActivity.Accs
             tracingService.Trace(postRequest);
 
             //webRequest configuration
-            Uri uriResponse = new Uri(wsUri);
-            WebRequest request = WebRequest.Create(uriResponse);
+            Uri uri = new Uri(wsUri);
+            WebRequest request = WebRequest.Create(uri);
             request.Method = "POST";
             request.ContentType = "application/json";
             // Length counts the UTF-8 bytes written below, so accented reasons arrive intact.
@@ -111,7 +111,7 @@ namespace EltaDex.CustomWorkflowActivity.Accs
                 }
 
                 tracingService.Trace("Parse Response String");
-                byte[] jsonByte = System.Text.Encoding.UTF8.GetBytes(responseString);
+                byte[] jsonByte = Encoding.UTF8.GetBytes(responseString);
                 MemoryStream ms = new MemoryStream(jsonByte);
                 DataContractJsonSerializer json = new DataContractJsonSerializer(typeof(WSResponse));
 
@@ -200,7 +200,7 @@ namespace EltaDex.CustomWorkflowActivity.Accs
 
             // Fetch returns at most 5000 rows by default and no paging is done, so only the first
             // page of subscriptions is ended.
-            String fetchConfig = String.Format(@"<fetch version='1.0' output-format='xml-platform' mapping='logical' distinct='false' no-lock='true'>
+            String fetchSubscriptions = String.Format(@"<fetch version='1.0' output-format='xml-platform' mapping='logical' distinct='false' no-lock='true'>
   <entity name='ocl_subscription'>
     <attribute name='ocl_subscriptionid' />
     <attribute name='ocl_name' />
@@ -217,7 +217,7 @@ namespace EltaDex.CustomWorkflowActivity.Accs
     </filter>
   </entity>
 </fetch>", accountId);
-            return service.RetrieveMultiple(new FetchExpression(fetchConfig));
+            return service.RetrieveMultiple(new FetchExpression(fetchSubscriptions));
         }
     }
 }
