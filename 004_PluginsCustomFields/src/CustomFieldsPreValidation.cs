@@ -65,8 +65,7 @@ namespace Plugins.CustomFields
 
             if (context != null && context.MessageName == "Create")
             {
-                var _context = context.UserId;
-                setLanguageCode (_context);
+                setLanguageCode (context.UserId);
                 trace.Trace ("Create Message");
                 var _entity = (Entity)context.InputParameters["Target"];
                 trace.Trace ("Got Context Entity");
@@ -78,7 +77,7 @@ namespace Plugins.CustomFields
                     // "Option Set". An empty or other label creates nothing and raises no error.
                     var fieldType = RetrieveOptionSetText ("ocl_customfield", "ocl_fieldtype", _entity.GetAttributeValue<OptionSetValue> ("ocl_fieldtype").Value);
                     trace.Trace ("Field Type defined: " + fieldType);
-                    if (fieldType == "String") createStringAttibute (_entity);
+                    if (fieldType == "String") createStringAttribute (_entity);
                     else if (fieldType == "Integer") createIntAttribute (_entity);
                     else if (fieldType == "Option Set") createOptionSetAttribute (_entity);
                 }
@@ -97,9 +96,9 @@ namespace Plugins.CustomFields
                     trace.Trace ("Retrieve Target Entity Record");
                     var e = service.Retrieve (target.LogicalName, target.Id, new ColumnSet ("ocl_schemaname", "ocl_entity"));
 
-                    var str = RetrieveOptionSetText ("ocl_customfield", "ocl_entity", e.GetAttributeValue<OptionSetValue> ("ocl_entity").Value);
+                    var entName = RetrieveOptionSetText ("ocl_customfield", "ocl_entity", e.GetAttributeValue<OptionSetValue> ("ocl_entity").Value);
 
-                    var objTypeCode = getObjectTypeCode (str);
+                    var objTypeCode = getObjectTypeCode (entName);
                     trace.Trace ("Object Type Code: " + objTypeCode);
 
                     // Returns null when the type has no active main form, and the next line then
@@ -118,24 +117,23 @@ namespace Plugins.CustomFields
                     var secCustomFields = sections.FirstOrDefault (s => s.Attributes["name"].Value == "Custom_Fields");
                     var node_rows = secCustomFields.SelectNodes ("./rows").Cast<XmlNode> ().FirstOrDefault ();
                     var node_row = node_rows.SelectNodes ("./row").Cast<XmlNode> ();
-                    foreach (var item in node_row)
+                    foreach (var row in node_row)
                     {
-                        var rows = item;
-                        if (!rows.HasChildNodes)
+                        if (!row.HasChildNodes)
                         {
                             trace.Trace ("No Child Nodes");
                             continue;
                         }
 
-                        var cells = rows.SelectNodes ("./cell").Cast<XmlNode> ().FirstOrDefault ();
-                        var control = cells.SelectNodes ("./control").Cast<XmlNode> ().FirstOrDefault ();
+                        var cell = row.SelectNodes ("./cell").Cast<XmlNode> ().FirstOrDefault ();
+                        var control = cell.SelectNodes ("./control").Cast<XmlNode> ().FirstOrDefault ();
                         // Only the first control of the first cell in each row is checked; a cell
                         // without one, such as a spacer, is passed over. The match is against the
                         // lowercased logical name, which is how datafieldname is stored.
                         if (control != null && control.Attributes["datafieldname"] != null && control.Attributes["datafieldname"].Value == _solPrefix + e.GetAttributeValue<string> ("ocl_schemaname").ToLower ())
                         {
                             trace.Trace ("Found Control for the Attribute. Will remove");
-                            rows.ParentNode.RemoveChild (rows);
+                            row.ParentNode.RemoveChild (row);
                         }
                         else
                         {
@@ -151,7 +149,7 @@ namespace Plugins.CustomFields
                     trace.Trace ("Create Delete Attribute Request");
                     var attribDelRequest = new DeleteAttributeRequest ()
                     {
-                        EntityLogicalName = str,
+                        EntityLogicalName = entName,
                         LogicalName = _solPrefix + e.GetAttributeValue<string> ("ocl_schemaname").ToLower ()
                     };
 
@@ -280,21 +278,20 @@ namespace Plugins.CustomFields
                     var node_rows = secCustomFields.SelectNodes ("./rows").Cast<XmlNode> ().FirstOrDefault ();
                     var node_row = node_rows.SelectNodes ("./row").Cast<XmlNode> ();
                     trace.Trace ("Parse " + node_row.Count () + " Rows");
-                    foreach (var item in node_row)
+                    foreach (var row in node_row)
                     {
-                        var rows = item;
-                        if (!rows.HasChildNodes)
+                        if (!row.HasChildNodes)
                         {
                             trace.Trace ("No Child Nodes");
                             continue;
                         }
 
-                        var cells = rows.SelectNodes ("./cell").Cast<XmlNode> ().FirstOrDefault ();
-                        var control = cells.SelectNodes ("./control").Cast<XmlNode> ().FirstOrDefault ();
+                        var cell = row.SelectNodes ("./cell").Cast<XmlNode> ().FirstOrDefault ();
+                        var control = cell.SelectNodes ("./control").Cast<XmlNode> ().FirstOrDefault ();
                         if (control != null && control.Attributes["datafieldname"] != null && control.Attributes["datafieldname"].Value == _solPrefix + _preEntity.GetAttributeValue<string> ("ocl_schemaname").ToLower ())
                         {
                             trace.Trace ("Found Control for the Attribute. Will remove");
-                            rows.ParentNode.RemoveChild (rows);
+                            row.ParentNode.RemoveChild (row);
                         }
                         else
                         {
@@ -425,7 +422,7 @@ namespace Plugins.CustomFields
                 DisplayName = new Label (entity.GetAttributeValue<string> ("ocl_name"), _languageCode),
                 RequiredLevel = new AttributeRequiredLevelManagedProperty (AttributeRequiredLevel.None),
                 Description = new Label (entity.Contains ("ocl_description") ? entity.GetAttributeValue<string> ("ocl_description") : "", _languageCode),
-                Format = new IntegerFormat? (IntegerFormat.None),
+                Format = IntegerFormat.None,
                 // A blank bound stays null, so the platform's own limit applies.
                 MaxValue = entity.GetAttributeValue<int?> ("ocl_maxvalue"),
                 MinValue = entity.GetAttributeValue<int?> ("ocl_minvalue")
@@ -468,7 +465,7 @@ namespace Plugins.CustomFields
             service.Execute (publishRequest);
         }
 
-        private void createStringAttibute (Entity entity)
+        private void createStringAttribute (Entity entity)
         {
             trace.Trace ("createStringAttribute method");
             if (!entity.Contains ("ocl_entity")) throw new InvalidPluginExecutionException ("Eltadex.Assemblies > CustomFieldsPreValidation > createStringAttribute: Missng Attribute Value (ocl_entity)");
@@ -588,8 +585,7 @@ namespace Plugins.CustomFields
                 };
 
                 // Execute
-                RetrieveAttributeResponse retrieveAttributeResult = null;
-                retrieveAttributeResult =
+                RetrieveAttributeResponse retrieveAttributeResult =
                 (RetrieveAttributeResponse)service.Execute (retrieveAttributeRequest);
 
                 var retrievedPicklistAttributeMetadata = retrieveAttributeResult.AttributeMetadata
