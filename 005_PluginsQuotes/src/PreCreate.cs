@@ -44,14 +44,14 @@ namespace Plugins.Quotes
                 // Without a linked opportunity the name supplied by the caller is kept.
                 if (opportunityER != null)
                 {
-                    string testName = GetQuoteName(service, opportunityER);
+                    string quoteName = GetQuoteName(service, opportunityER);
 
                     // An empty result means the opportunity has no parent account, so the caller's
                     // name is kept.
-                    if (!string.IsNullOrEmpty(testName))
+                    if (!string.IsNullOrEmpty(quoteName))
                     {
                         // Set the name of the quote to the generated name
-                        targetEntity.Attributes["name"] = testName;
+                        targetEntity.Attributes["name"] = quoteName;
                     }
                 }
             }
@@ -87,9 +87,7 @@ namespace Plugins.Quotes
 
                     // Two quotes created at once for the same account can read the same count and
                     // get the same name.
-                    string testName = quotePrefix + accountName + "_" + counter;
-
-                    return testName;
+                    return quotePrefix + accountName + "_" + counter;
                 }
                 return accountName;
 

@@ -25,12 +25,11 @@ namespace Plugins.Quotes
                 tracingService.Trace("Context message : " + context.MessageName);
                 // The step must be registered with a pre-image named "PreImage". Attributes the
                 // update does not change are read from it.
-                Entity preImage = (Entity)context.PreEntityImages["PreImage"];
-                Entity entity = (Entity)context.InputParameters["Target"];
+                Entity preImage = context.PreEntityImages["PreImage"];
+                Entity contextEntity = (Entity)context.InputParameters["Target"];
 
                 var stateCode = 1; //Closed
                 var type = 0; //Offer, 1 = RenewOrUpdate , 2 = Terminate
-                var contextEntity = entity;
 
                 // This runs only when the update sets statecode to Closed. Updates to other fields
                 // on a quote that is already closed do not trigger it.
@@ -722,9 +721,9 @@ namespace Plugins.Quotes
                     configurations.Provider = conf.GetAttributeValue<string>("ocl_provider");
                 }
             }
-            catch (Exception errorMessage)
+            catch (Exception ex)
             {
-                throw new InvalidPluginExecutionException("An error as occured EltaDex configurations." + errorMessage);
+                throw new InvalidPluginExecutionException("An error as occured EltaDex configurations." + ex);
             }
 
             return configurations;
